@@ -4,6 +4,8 @@ using System.Linq;
 
 namespace AshWeather;
 
+public enum Biome { Forest = 0, Grassland = 1, Arid = 2, Desert = 3 }
+
 // The climate curve. Values are °C: a midday table per biome and season,
 // a daily swing per biome, and a day shape around them.
 public static class Climate
@@ -12,8 +14,6 @@ public static class Climate
     public const double DriftLimit = 6;
     public const double SpellDays = 4.5;
     public const double SpellSd = 2.8;
-
-    public enum Biome { Forest = 0, Grassland = 1, Arid = 2, Desert = 3 }
 
     public static Biome BiomeOf(string biomeDecName) => biomeDecName switch
     {
