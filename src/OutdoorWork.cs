@@ -35,7 +35,7 @@ internal static class OutdoorWork
         WeatherSim w = WeatherMod.Current;
         // Only survivors on the map currently shown are held.
         if (w == null || h?.Map == null || h.Map != World.Active?.ActiveMap) return false;
-        if (w.Active == ClimateDec.Fair) // calm weather: nothing is held
+        if (w.Active == SevereKind.None) // calm weather: nothing is held
         {
             if (Told.Count > 0) Told.Clear();
             return false;

@@ -74,7 +74,7 @@ internal static class Rooms
     /// <summary>
     /// Rooms with a real temperature and a finished roof — the food-room census.
     /// </summary>
-    public static IEnumerable<(Room room, double temp, Vector3I[] tiles)> All()
+    public static IEnumerable<(Room room, double temp, Vector3I[] cells)> All()
         => Live.Where(x => !double.IsNaN(x.state.T) && x.state.Complete)
                .Select(x => (x.room, x.state.T, x.state.Tiles));
 

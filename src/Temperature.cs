@@ -58,11 +58,11 @@ public static class Temperature
     // The fallback for any worn-apparel defName not listed above.
     public static readonly (double warmth, double cooling) Unknown = (2.0, 0);
 
-    // Heat sources by defName: {heat, decay, when it is on}.
+    // Heat sources by defName: {heat, the room °C it drives toward, when it is on}.
     public static readonly Dictionary<string, (double warmth, double decay, HeatWhen when)> HeatSources =
         new Dictionary<string, (double, double, HeatWhen)>
         {
-            //                       heat    decay  when
+            //                       heat    cap °C when
             ["Campfire"]      = ( 125 * 7.0, 28, HeatWhen.Always),
             ["CookingStation"]= (  167,      35, HeatWhen.Worked ),
             ["SmithingBench"] = (  250,      35, HeatWhen.Worked ),
@@ -110,12 +110,12 @@ public static class Temperature
     public static double EffectivenessOf(string decName)
         => PassiveEffectiveness.TryGetValue(decName, out var e) ? e : 0.7;
 
-    // One heat source's (heat, decay, When): the table first, then the
+    // One heat source's (heat, cap, When): the table first, then the
     // published values, which need at least three elements and a
     // positive heat.
     public static bool TryHeat(string decName,
                                IReadOnlyDictionary<string, object> published,
-                               out (double warmth, double decay, HeatWhen when) h)
+                               out (double gain, double cap, HeatWhen when) h)
     {
         // Table rows win over published values and succeed even with negative heat, as the coolers
         // have. A miss leaves h at its default.

@@ -165,7 +165,7 @@ internal static class Warmth
 
         Vector3I? chosen = null;
         var hereRoom = Shelter.RoomOf(map, here);
-        var rooms = Rooms.All().ToList();
+        List<(Room Room, double Felt, Vector3I[] Tiles)> rooms = Rooms.All().ToList();
         var mine = rooms.FirstOrDefault(r => ReferenceEquals(r.Room, hereRoom));
         if (mine.Room != null && Suits(mine.Felt))
             chosen = Near(mine.Tiles, here, 6).FirstOrDefault();

@@ -1052,7 +1052,7 @@ public static class WeatherMod
                 var h = (Ascent.Entities.SimpleHealthTracker)w.Health;
                 Log($"dev: striking {w.Dec?.DecName} at {w.PositionWorld}, health {h.CurrentHealth}/{h.MaxHealth}");
                 // "max" passes a draw near the top of its range, anything else the middle.
-                SevereDriver.Lightning(m, 0, parts.Length > 1 && parts[1] == "max" ? 0.999 : 0.5, 0, null, strikeWall: w);
+                SevereDriver.Lightning(m, 0, parts.Length > 1 && parts[1] == "max" ? 0.999 : 0.5, 0, null, target: w);
                 break;
             }
             case "injuries":
