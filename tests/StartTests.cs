@@ -7,7 +7,7 @@ public class StartTests
     [Fact]
     public void TheLoaderRoutePatchesEveryGamePatchThroughTheLoadersCopy()
     {
-        string log = ModUnderTest.Log;
+        string log = Play.Log;
         var mod = typeof(WeatherMod).Assembly;
         int attributes = mod.GetTypes().Sum(t => t.GetCustomAttributes(typeof(GamePatchAttribute), false).Length);
         Assert.Contains($"Weather started through the loader route: {attributes} patches", log);

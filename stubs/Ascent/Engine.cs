@@ -44,6 +44,8 @@ public class MeshRenderer
 
     public MeshRenderer(Entity owner) { Owner = owner; }
 
+    public bool HasNode => RenderNode != null && GodotObject.IsInstanceValid(RenderNode);
+
     /// <summary>The entity's mesh node under the main node, made on first ask.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public MeshInstance3D GetRenderNode()

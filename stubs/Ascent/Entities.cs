@@ -18,26 +18,38 @@ public class EntityDec : Dec.Dec
 {
     public Vector3I Bounds { get; set; } = new(1, 1, 1);
     public RendererProps Renderer { get; set; }
-    // The entity type made from this definition.
+    // The entity type made from this definition, the power it draws and its hit points.
     public Type EntityType { get; set; } = typeof(StaticEntity);
+    public int PowerUse { get; set; }
+    public int HitPoints { get; set; }
 
     public Entity MakeEntity()
     {
         var e = (Entity)Activator.CreateInstance(EntityType);
         e.Dec = this;
+        if (PowerUse > 0) e.AddComponent(new PoweredComp { Consumption = PowerUse });
+        if (this is PlantDec { BearsFruit: true }) e.AddComponent(new FruitCarrierComp());
+        if (HitPoints > 0) e.Health = new SimpleHealthTracker { MaxHealth = HitPoints, CurrentHealth = HitPoints };
         return e;
     }
 }
 
 public class ItemDec : EntityDec
 {
+    public ItemDec() { EntityType = typeof(Item); }
+
     public int StackLimit { get; set; } = 50;
 }
 
-public class ApparelDec : ItemDec { }
+public class ApparelDec : ItemDec
+{
+    public ApparelDec() { EntityType = typeof(Apparel); }
+}
 
 public class PlantDec : EntityDec
 {
+    public PlantDec() { EntityType = typeof(Plant); }
+
     public bool IsCrop { get; set; }
     // Growth a day in full conditions, and whether it bears fruit.
     public float GrowthPerDay { get; set; } = 0.1f;

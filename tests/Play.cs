@@ -1,0 +1,50 @@
+using System.Diagnostics;
+using AshWeather.Example;
+
+namespace AshWeather.Tests;
+
+// The example host, run once for the whole test run on the loader route, and driven by commands
+// as a player would; and the host run on its own, for the other routes.
+static class Play
+{
+    static readonly StringWriter Out = new();
+    static readonly string LogPath = Path.GetTempFileName();
+    static readonly Session Session;
+
+    static Play()
+    {
+        Environment.SetEnvironmentVariable("ASHWEATHER_LOG", LogPath);
+        Session = Session.Start("loader", Out);
+    }
+
+    public static string Log => File.ReadAllText(LogPath);
+
+    // What the commands printed.
+    public static string Do(params string[] lines)
+    {
+        lock (Out)
+        {
+            Out.GetStringBuilder().Clear();
+            foreach (var l in lines) Session.Run(l);
+            return Out.ToString();
+        }
+    }
+
+    // The host in a process of its own, started by a route, fed these lines.
+    public static string Host(string route, params string[] lines)
+    {
+        var start = new ProcessStartInfo("dotnet")
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false,
+        };
+        foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "AshWeather.Example.dll"), "--route", route })
+            start.ArgumentList.Add(a);
+        start.Environment["ASHWEATHER_LOG"] = Path.GetTempFileName();
+        using var p = Process.Start(start)!;
+        foreach (var l in lines) p.StandardInput.WriteLine(l);
+        p.StandardInput.WriteLine("quit");
+        string output = p.StandardOutput.ReadToEnd();
+        p.WaitForExit(60000);
+        return output;
+    }
+}
