@@ -10,9 +10,9 @@ namespace AshWeather.Example;
 /// <summary>
 /// The one small home map: ground, a finished room (walled and roofed) and an unfinished one,
 /// three colonists, crops in a grow zone, wild plants and trees, solar panels, a campfire in the
-/// open, a brazier, an electric heater and a cooler, beds, and a stack of wood.
+/// open, a brazier, an electric heater and a cooler, a cooking station, beds, and a stack of wood.
 /// </summary>
-static class Home
+public static class Home
 {
     public const int Width = 20, Height = 4, Depth = 16;
 
@@ -61,6 +61,7 @@ static class Home
         Put(map, "AshWeather_ElectricHeater", 5, 2);
         Put(map, "AshWeather_ElectricCooler", 11, 3);
         Put(map, "Bed", 6, 5);
+        Put(map, "CookingStation", 2, 2);
         Put(map, "SleepingSpot", 12, 10);
         ((Item)Put(map, "Wood", 8, 6)).StackCount = 30;
         var world = new World { HomeMap = map, ActiveMap = map };
@@ -111,7 +112,7 @@ static class Home
         return w;
     }
 
-    static void Colonist(Map map, string full, string shortName, int x, int z)
+    public static Human Colonist(Map map, string full, string shortName, int x, int z)
     {
         var h = new Human
         {
@@ -122,9 +123,10 @@ static class Home
         {
             Props = new HealthProps { Body = Database<BodyDec>.Get("Human") }, Stats = h.Stats,
         };
-        foreach (var w in new[] { "Hauling", "Construction", "Growing", "Felling" })
+        foreach (var w in new[] { "Hauling", "Construction", "Growing", "Felling", "Cooking" })
             h.Priorities.Order.Add(Database<WorkCategoryDec>.Get(w));
         h.Inventory.EquippedApparel.Add((Apparel)Database<EntityDec>.Get("WorkClothes").MakeEntity());
         h.Spawn(map, new Vector3I(x, 1, z).ToWorldSpace());
+        return h;
     }
 }

@@ -45,6 +45,7 @@ public sealed class Session
         var s = Current = new Session(output, route != "none");
         Game.Boot(Path.Combine(folder, "Decs"));
         ResourceLoader.MapFolder("renrimex.weather", folder);
+        OtherMods.Publish();
         if (route != "none") LoaderSide.Boot();
         if (route == "loader") LoaderSide.StartMod();
         else WeatherMod.ApplyAll("native route");

@@ -19,6 +19,19 @@ static class Play
 
     public static string Log => File.ReadAllText(LogPath);
 
+    // A colonist of the test's own on the home map, outdoors at a tile; drafted ones stay put.
+    public static Ascent.Entities.Human Spawn(string name, int x, int z, bool drafted, params string[] work)
+    {
+        var h = Home.Colonist(Ascent.Worlds.World.Active.ActiveMap, name, name.Split(' ')[0], x, z);
+        h.Combat.IsDrafted = drafted;
+        if (work.Length > 0)
+        {
+            h.Priorities.Order.Clear();
+            foreach (var w in work) h.Priorities.Order.Add(Dec.Database<Ascent.AI.WorkCategoryDec>.Get(w));
+        }
+        return h;
+    }
+
     // What the commands printed.
     public static string Do(params string[] lines)
     {

@@ -88,7 +88,7 @@ public class ToilDropItem : Toil
 
 public class ToilSleepOnBed : Toil
 {
-    public const float SleepPerSecond = 0.002f;
+    public const float SleepPerSecond = 0.016f;
     public ToilSleepOnBed(Agent agent) : base(agent) { }
 
     // Sleep comes back while they lie in bed; they wake rested.
@@ -186,6 +186,7 @@ public class TaskSleep : Task
 public class TaskCraft : Task
 {
     readonly Entity station;
+    public Entity Station => station;
 
     public TaskCraft(Agent agent, Entity station) : base(agent)
     {
@@ -238,6 +239,51 @@ public class TaskDropInventoryItem : Task
     }
 }
 
+// Working at something for a while where it stands: felling a tree, harvesting a crop.
+public class TaskWorkAt : Task
+{
+    protected readonly Entity target;
+
+    public TaskWorkAt(Agent agent, Entity target, double seconds, Action done) : base(agent)
+    {
+        this.target = target;
+        Toils.Add(new ToilMove(agent, target.PositionWorld + new Vector3(0.6f, 0, 0)));
+        Toils.Add(new ToilWait(agent, seconds));
+        Toils.Add(new ToilDo(agent, done));
+        ReservationManager.Reserve(target, agent);
+    }
+
+    sealed class ToilDo : Toil
+    {
+        readonly Action _done;
+        public ToilDo(Agent agent, Action done) : base(agent) { _done = done; }
+        public override bool DoWork(double deltaTime) { _done(); return true; }
+    }
+}
+
+public class TaskChop : TaskWorkAt
+{
+    public TaskChop(Agent agent, Plant tree) : base(agent, tree, 8, () =>
+    {
+        if (tree.IsDestroyed) return;
+        var at = tree.PositionWorld;
+        var map = tree.Map;
+        tree.Destroy();
+        var wood = (Item)Dec.Database<EntityDec>.Get("Wood").MakeEntity();
+        wood.StackCount = 10;
+        wood.Spawn(map, at);
+    }) { }
+}
+
+public class TaskHarvest : TaskWorkAt
+{
+    public TaskHarvest(Agent agent, Plant crop) : base(agent, crop, 4, () =>
+    {
+        crop.Growth = 0;
+        ReservationManager.Release(crop);
+    }) { }
+}
+
 public class TaskPatient : Task { public TaskPatient(Agent agent) : base(agent) { } }
 
 public class TaskTendInjuries : Task { public TaskTendInjuries(Agent agent) : base(agent) { } }
@@ -250,6 +296,50 @@ public class TaskWorker
     {
         task = null;
         return false;
+    }
+}
+
+// Fells the nearest tree ordered for chopping.
+public class TaskWorker_Chop : TaskWorker
+{
+    public override bool TryGetTaskFor(Agent agent, out Task task)
+    {
+        task = null;
+        var tree = agent.Map?.OrderManager.Ordered(OrderDecOf.Chop).OfType<Plant>()
+            .Where(p => !p.IsDestroyed && !ReservationManager.IsReservedBySomeoneElse(p, agent))
+            .OrderBy(p => p.PositionWorld.DistanceSquaredTo(agent.PositionWorld)).FirstOrDefault();
+        if (tree != null) task = new TaskChop(agent, tree);
+        return task != null;
+    }
+}
+
+// Harvests the nearest fully grown crop.
+public class TaskWorker_Harvest : TaskWorker
+{
+    public override bool TryGetTaskFor(Agent agent, out Task task)
+    {
+        task = null;
+        var crop = agent.Map?.GetSpawnedEntities<Plant>()
+            .Where(p => p.PlantDec is { IsCrop: true } && p.Growth >= 1f && !ReservationManager.IsReservedBySomeoneElse(p, agent))
+            .OrderBy(p => p.PositionWorld.DistanceSquaredTo(agent.PositionWorld)).FirstOrDefault();
+        if (crop != null) task = new TaskHarvest(agent, crop);
+        return task != null;
+    }
+}
+
+// Works a free station of the definition named in its task.
+public class TaskWorker_Craft : TaskWorker
+{
+    public string Station = "CookingStation";
+
+    public override bool TryGetTaskFor(Agent agent, out Task task)
+    {
+        task = null;
+        var station = agent.Map?.GetSpawnedEntities<Entity>()
+            .FirstOrDefault(e => e.Dec?.DecName == Station && !ReservationManager.IsReservedBySomeoneElse(e, agent)
+                && !agent.Map.GetSpawnedEntities<Agent>().Any(a => a != agent && a.ActiveTask is TaskCraft c && c.Station == e));
+        if (station != null) task = new TaskCraft(agent, station);
+        return task != null;
     }
 }
 
@@ -289,6 +379,25 @@ public class DecisionNode
     }
 }
 
+// Tired colonists, and everyone at night, sleep in the nearest free bed or sleeping spot.
+public class DecisionNode_Sleep : DecisionNode
+{
+    public static readonly string[] Beds = { "Bed", "SleepingSpot" };
+
+    public override bool TryGetTaskFor(Agent agent, out Task task)
+    {
+        task = null;
+        double hour = (Worlds.World.Active?.Time.CurrentTime.TotalHours ?? 12) % 24;
+        float sleep = agent.Needs.GetValue(NeedDecOf.Sleep);
+        if (agent.Combat.IsDrafted || !(sleep < 0.25f || ((hour >= 22 || hour < 6) && sleep < 0.9f))) return false;
+        var bed = agent.Map?.GetSpawnedEntities<Entity>()
+            .Where(e => Beds.Contains(e.Dec?.DecName) && !agent.Map.GetSpawnedEntities<Agent>().Any(a => a != agent && a.ActiveTask is TaskSleep s && s.Bed == e))
+            .OrderBy(e => e.PositionWorld.DistanceSquaredTo(agent.PositionWorld)).FirstOrDefault();
+        if (bed != null) task = new TaskSleep(agent, bed);
+        return task != null;
+    }
+}
+
 public class DecisionNode_WorkByPriority : DecisionNode
 {
     // The first task the colonist's priorities offer.
@@ -317,7 +426,7 @@ public class DecisionNode_Idle : DecisionNode
 
 public class BehaviorTreeDec : Dec.Dec
 {
-    public List<DecisionNode> Nodes { get; set; } = new() { new DecisionNode_WorkByPriority(), new DecisionNode_Idle() };
+    public List<DecisionNode> Nodes { get; set; } = new() { new DecisionNode_Sleep(), new DecisionNode_WorkByPriority(), new DecisionNode_Idle() };
 
     // Asks each node in turn.
     [MethodImpl(MethodImplOptions.NoInlining)]

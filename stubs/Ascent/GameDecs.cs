@@ -37,12 +37,19 @@ public static class GameDecs
         })
             parts[key] = new BodyPartData { Label = label, MaxHealth = hp };
         Add(new BodyDec { DecName = "Human", AllParts = parts });
-        foreach (var w in new[] { "Hauling", "Construction", "Growing", "Felling" }) Add(new WorkCategoryDec { DecName = w });
+        foreach (var w in new[] { "Hauling", "Construction", "Growing", "Felling", "Cooking" }) Add(new WorkCategoryDec { DecName = w });
+        foreach (var (task, work, worker) in new (string, string, TaskWorker)[]
+        {
+            ("Harvest", "Growing", new TaskWorker_Harvest()), ("Chop", "Felling", new TaskWorker_Chop()),
+            ("Cook", "Cooking", new TaskWorker_Craft()),
+        })
+            Add(new TaskDec { DecName = task, Category = Database<WorkCategoryDec>.Get(work), TaskWorker = worker });
         Add(new ItemDec { DecName = "Wood", StackLimit = 50 });
         Add(new ApparelDec { DecName = "WorkClothes" });
         Add(new ApparelDec { DecName = "Cloak" });
         Add(new EntityDec { DecName = "Campfire", HitPoints = 60 });
         Add(new EntityDec { DecName = "Bed", HitPoints = 60 });
+        Add(new EntityDec { DecName = "CookingStation", HitPoints = 80 });
         Add(new EntityDec { DecName = "SleepingSpot" });
         Add(new EntityDec { DecName = "Wall", EntityType = typeof(Wall), Bounds = new Vector3I(1, 2, 1), HitPoints = 200 });
         Add(new EntityDec
