@@ -8,7 +8,7 @@ using Godot;
 namespace AshWeather.Example;
 
 /// <summary>
-/// The one small home map: ground, a finished room (walled and roofed) and an unfinished one,
+/// The one small home map: ground, a finished room (walled and roofed) and an unfinished one next door,
 /// three colonists, crops in a grow zone, wild plants and trees, solar panels, a campfire in the
 /// open, a brazier, an electric heater and a cooler, a cooking station, beds, and a stack of wood.
 /// </summary>
@@ -32,9 +32,10 @@ public static class Home
                 map.SetTile(new Vector3I(x, 0, z), false);
                 for (int y = 1; y < Height; y++) map.SetTile(new Vector3I(x, y, z), true);
             }
-        // Room A is finished; room B's roof is missing a row.
-        var a = Room(map, 2, 6, 2, 5, roofTo: 6);
-        var b = Room(map, 10, 13, 2, 5, roofTo: 12);
+        // Room A is finished; room B, next door, is missing a row of roof.
+        var walls = new Dictionary<(int, int, Wall.WallOrientation), Wall>();
+        var a = Room(map, walls, 2, 6, 2, 5, roofTo: 6);
+        var b = Room(map, walls, 7, 10, 2, 5, roofTo: 9);
         var inside = a.Tiles().Concat(b.Tiles()).ToHashSet();
         var open = new List<Vector3I>();
         for (int x = 0; x < Width; x++)
@@ -59,7 +60,8 @@ public static class Home
         Put(map, "Campfire", 9, 12);
         Put(map, "AshWeather_Brazier", 3, 4);
         Put(map, "AshWeather_ElectricHeater", 5, 2);
-        Put(map, "AshWeather_ElectricCooler", 11, 3);
+        Put(map, "AshWeather_ElectricCooler", 8, 3);
+        Put(map, "Smokehouse", 10, 5);
         Put(map, "Bed", 6, 5);
         Put(map, "CookingStation", 2, 2);
         Put(map, "SleepingSpot", 12, 10);
@@ -78,8 +80,9 @@ public static class Home
 
     static void Sow(Map map, string dec, int x, int z, float growth) => ((Plant)Put(map, dec, x, z)).Growth = growth;
 
-    // A walled room on level 1 from x0..x1 and z0..z1, roofed up to roofTo on x.
-    static Room Room(Map map, int x0, int x1, int z0, int z1, int roofTo)
+    // A walled room on level 1 from x0..x1 and z0..z1, roofed up to roofTo on x; a wall already
+    // standing between two rooms serves both.
+    static Room Room(Map map, Dictionary<(int, int, Wall.WallOrientation), Wall> built, int x0, int x1, int z0, int z1, int roofTo)
     {
         var tiles = new List<Vector3I>();
         var walls = new List<Wall>();
@@ -89,15 +92,17 @@ public static class Home
                 tiles.Add(new Vector3I(x, 1, z));
                 if (x <= roofTo) map.SetTile(new Vector3I(x, 2, z), false);
             }
+        Wall At(int x, int z, Wall.WallOrientation o) =>
+            built.TryGetValue((x, z, o), out var w) ? w : built[(x, z, o)] = Wall(map, x, z, o);
         for (int x = x0; x <= x1; x++)
         {
-            walls.Add(Wall(map, x, z0, Ascent.Entities.Wall.WallOrientation.Horizontal));
-            walls.Add(Wall(map, x, z1 + 1, Ascent.Entities.Wall.WallOrientation.Horizontal));
+            walls.Add(At(x, z0, Ascent.Entities.Wall.WallOrientation.Horizontal));
+            walls.Add(At(x, z1 + 1, Ascent.Entities.Wall.WallOrientation.Horizontal));
         }
         for (int z = z0; z <= z1; z++)
         {
-            walls.Add(Wall(map, x0, z, Ascent.Entities.Wall.WallOrientation.Vertical));
-            walls.Add(Wall(map, x1 + 1, z, Ascent.Entities.Wall.WallOrientation.Vertical));
+            walls.Add(At(x0, z, Ascent.Entities.Wall.WallOrientation.Vertical));
+            walls.Add(At(x1 + 1, z, Ascent.Entities.Wall.WallOrientation.Vertical));
         }
         var room = new Room(tiles, walls, false);
         map.RoomManager.Add(room);

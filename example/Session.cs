@@ -126,10 +126,14 @@ public sealed class Session
                 _out.WriteLine("saved to " + arg);
                 break;
             case "load":
-                // A load reopens the world from the save, as the game does.
+                // A load goes back through the main menu and reopens the world from the save.
+                var world = World.Active;
+                Game.CloseWorld();
                 LoaderSide.CloseWorld();
-                if (_clocks.TryGetValue(arg, out var clock)) World.Active.Time.CurrentTime = clock;
+                Frame();
+                if (_clocks.TryGetValue(arg, out var clock)) world.Time.CurrentTime = clock;
                 _out.WriteLine(LoaderSide.Load(arg) ? "loaded " + arg : "no save " + arg);
+                Game.StartWorld(world);
                 Frame();
                 break;
             case "hud": Hud(); break;
@@ -229,8 +233,11 @@ public sealed class Session
             bool walled = Map.RoomManager.TryGetRoomData(tile, out var room) && !room.parentRoom.IsOutdoors;
             string place = walled ? (roofed ? "in a room" : "in a room without a roof") : roofed ? "under a roof" : "outside";
             string health = h.Health.IsDead ? "dead" : h.Health.IsDowned ? "downed" : "well";
+            var (clip, tool, hauled) = Game.Shown(h);
+            string body = (clip != null ? $", clip {clip.DecName}" : "") + (tool != null ? $", holding {tool.DecName}" : "")
+                + (hauled != null ? $", carrying {hauled.StackCount} {hauled.Dec.DecName}" : "");
             if (h.Health is ComplexHealthTracker ht) health += $", pain {ht.Pain:0.00}, {ht.AllInjuries.Count()} injuries";
-            _out.WriteLine($"  {h.Name.FullName} at {tile} {place}, task {h.ActiveTask?.GetType().Name ?? "-"}; " +
+            _out.WriteLine($"  {h.Name.FullName} at {tile} {place}, task {h.ActiveTask?.GetType().Name ?? "-"}{body}; " +
                 $"moods [{string.Join(", ", h.Mood.ConditionalEffects.Select(m => m.Label))}]; " +
                 $"needs [{string.Join(", ", h.Needs.All.Select(x => $"{x.Need.DecName} {x.Value:0.00}"))}]; {health}");
         }

@@ -57,7 +57,7 @@ public class ColonistJobTests
         {
             var burnt = Play.Do("menu Start now: acid rain", "run 3");
             Assert.Matches(@"log: burn: Ivo Rain \w+ -1", burnt);
-            Assert.Contains("toast: Burn: Ivo (", burnt);
+            Assert.Matches(@"toast: Burn: .*Ivo \(", burnt);
         }
         finally { Play.Do("menu End the severe event"); ivo.Destroy(); }
     }

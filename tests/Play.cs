@@ -19,6 +19,22 @@ static class Play
 
     public static string Log => File.ReadAllText(LogPath);
 
+    // A plant of the test's own, at a tile on the home map's level.
+    public static Ascent.Entities.Plant Sow(string dec, int x, int z, float growth)
+    {
+        var p = (Ascent.Entities.Plant)Dec.Database<Ascent.Entities.EntityDec>.Get(dec).MakeEntity();
+        p.Spawn(Ascent.Worlds.World.Active.ActiveMap, Ascent.Maps.MapSpace.ToWorldSpace(new Godot.Vector3I(x, 1, z)));
+        p.Growth = growth;
+        return p;
+    }
+
+    // Runs the game to the next hour of the day given.
+    public static string RunTo(double hour)
+    {
+        double now = Ascent.Worlds.World.Active.Time.CurrentTime.TotalHours % 24;
+        return Do($"run {((hour - now + 24) % 24).ToString(System.Globalization.CultureInfo.InvariantCulture)}");
+    }
+
     // A colonist of the test's own on the home map, outdoors at a tile; drafted ones stay put.
     public static Ascent.Entities.Human Spawn(string name, int x, int z, bool drafted, params string[] work)
     {

@@ -46,15 +46,43 @@ public class MeshRenderer
 
     public bool HasNode => RenderNode != null && GodotObject.IsInstanceValid(RenderNode);
 
+    // The node goes with the world; it is built again when the entity next shows.
+    public void Free()
+    {
+        if (HasNode) RenderNode.QueueFree();
+        RenderNode = null;
+    }
+
     /// <summary>The entity's mesh node under the main node, made on first ask.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public MeshInstance3D GetRenderNode()
     {
         if (RenderNode != null && GodotObject.IsInstanceValid(RenderNode)) return RenderNode;
-        RenderNode = new MeshInstance3D { Name = Owner.Dec?.DecName ?? "Entity", Mesh = new ArrayMesh(), MaterialOverride = new StandardMaterial3D() };
+        RenderNode = new MeshInstance3D { Name = Owner.Dec?.DecName ?? "Entity", Mesh = Box(Owner.Dec?.Bounds ?? new Vector3I(1, 1, 1)), MaterialOverride = new StandardMaterial3D() };
         GameRoot.MainNode?.AddChild(RenderNode);
         RenderNode.GlobalPosition = Owner.PositionWorld;
         return RenderNode;
+    }
+
+    // The model: a box the size of the entity's bounds, half a tile high per level.
+    static ArrayMesh Box(Vector3I b)
+    {
+        float x = b.X, y = b.Y * 0.5f, z = b.Z;
+        var v = new[]
+        {
+            new Vector3(0, 0, 0), new Vector3(x, 0, 0), new Vector3(x, 0, z), new Vector3(0, 0, z),
+            new Vector3(0, y, 0), new Vector3(x, y, 0), new Vector3(x, y, z), new Vector3(0, y, z),
+        };
+        var arrays = new Godot.Collections.Array();
+        arrays.Resize((int)ArrayMesh.ArrayType.Max);
+        arrays[(int)ArrayMesh.ArrayType.Vertex] = v;
+        arrays[(int)ArrayMesh.ArrayType.Index] = new[]
+        {
+            4, 6, 5, 4, 7, 6, 0, 1, 2, 0, 2, 3, 0, 4, 5, 0, 5, 1, 1, 5, 6, 1, 6, 2, 2, 6, 7, 2, 7, 3, 3, 7, 4, 3, 4, 0,
+        };
+        var mesh = new ArrayMesh();
+        mesh.AddSurfaceFromArrays(Mesh.PrimitiveType.Triangles, arrays);
+        return mesh;
     }
 }
 

@@ -155,7 +155,7 @@ public class PoweredComp : Component
 
 public class SolarPowerGenerator : StaticEntity
 {
-    public int MaxOutput { get; set; } = 120;
+    public int MaxOutput { get; set; } = 300;
 
     /// <summary>The output now: the full output by day, scaled by the sun's height, none at night.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -24,7 +24,21 @@ public static class Game
     public static event Action OnTick;
 
     static LightingCelestial _celestial;
+    static Node[] _lights = Array.Empty<Node>();
     static int _frame;
+    static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Agent, Body> Bodies = new();
+
+    // An agent's animation tree and rig, and what they showed last frame.
+    sealed class Body
+    {
+        public readonly AgentAnimationTree Tree = new();
+        public readonly RigNode Rig = new();
+        public AttachmentData Attached;
+    }
+
+    /// <summary>The clip an agent plays and what shows in its hands, as of the last frame.</summary>
+    public static (ActionAnimType Clip, DisplayToolDec Tool, Item Hauled) Shown(Agent a) =>
+        Bodies.TryGetValue(a, out var b) ? (b.Tree.State.ActionType, b.Attached.Tool, b.Attached.HauledItem) : default;
 
     /// <summary>What the alerts panel shows, by label.</summary>
     public static readonly List<string> AlertsShown = new();
@@ -33,6 +47,7 @@ public static class Game
     public static void Boot(params string[] decFolders)
     {
         GameDecs.Register();
+        GameDecs.RegisterResources();
         foreach (var f in decFolders) Dec.DecXml.LoadFolder(f);
         foreach (var t in Dec.Database<TaskDec>.List)
         {
@@ -61,7 +76,8 @@ public static class Game
         var env = new WorldEnvironment { Name = "Environment", Environment = new Godot.Environment() };
         var sun = new DirectionalLight3D { Name = "Sun" };
         var moon = new DirectionalLight3D { Name = "Moon" };
-        foreach (var n in new Node[] { env, sun, moon }) GameRoot.MainNode.AddChild(n);
+        _lights = new Node[] { env, sun, moon };
+        foreach (var n in _lights) GameRoot.MainNode.AddChild(n);
         _celestial = new LightingCelestial(world.ActiveMap, sun, moon, env);
         TimeDisplay.Create();
     }
@@ -69,13 +85,17 @@ public static class Game
     /// <summary>Back to the main menu.</summary>
     public static void CloseWorld()
     {
+        foreach (var e in World.Active?.ActiveMap?.GetSpawnedEntities<Entity>() ?? Enumerable.Empty<Entity>()) e.Renderer?.Free();
         World.Active = null;
         _celestial = null;
-        foreach (var c in GameUI.Instance.GetChildren()) c.QueueFree();
+        foreach (var c in GameUI.Instance.GetChildren().Concat(_lights)) c.QueueFree();
         MainMenu.IsOpen = true;
     }
 
-    public static void Frame()
+    // One frame: the engine raises it, then the game processes.
+    public static void Frame() => ((SceneTree)Godot.Engine.GetMainLoop()).Iterate(FrameSeconds, Process);
+
+    static void Process()
     {
         _frame++;
         var world = World.Active;
@@ -94,7 +114,6 @@ public static class Game
                 if (e.Renderer is { HasNode: false } r) r.GetRenderNode();
         }
         OnTick?.Invoke();
-        ((SceneTree)Godot.Engine.GetMainLoop()).Iterate(FrameSeconds);
         if (GameUI.Instance != null) WidgetMaker.Refresh(GameUI.Instance);
         AlertsShown.Clear();
         if (map != null)
@@ -113,6 +132,17 @@ public static class Game
             if (Dec.Database<BehaviorTreeDec>.Get("Human") is { } tree && tree.TryGetTaskFor(h, out var task)) h.ActiveTask = task;
         }
         h.ActiveTask?.Step(FrameSeconds);
+        // The body follows: the clip of the toil under way, and what shows on the rig.
+        if (!Bodies.TryGetValue(h, out var body))
+        {
+            Bodies.Add(h, body = new Body());
+            body.Tree.Initialize(h);
+            body.Rig.TrackedAgent = h;
+        }
+        var toil = h.ActiveTask?.CurrentToil;
+        var state = new AnimStateData { IsDowned = h.Health.IsDowned, IsDead = h.Health.IsDead, ActionType = toil?.AnimType, ActionTime = toil?.Progress ?? 0 };
+        body.Tree.UpdateParams(ref state);
+        body.Attached = body.Rig.GetCurrentAttachments();
     }
 
     // Plants grow by the game's small steps, and fruit from half grown.

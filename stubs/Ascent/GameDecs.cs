@@ -50,6 +50,7 @@ public static class GameDecs
         Add(new EntityDec { DecName = "Campfire", HitPoints = 60 });
         Add(new EntityDec { DecName = "Bed", HitPoints = 60 });
         Add(new EntityDec { DecName = "CookingStation", HitPoints = 80 });
+        Add(new EntityDec { DecName = "Smokehouse", HitPoints = 80 });
         Add(new EntityDec { DecName = "SleepingSpot" });
         Add(new EntityDec { DecName = "Wall", EntityType = typeof(Wall), Bounds = new Vector3I(1, 2, 1), HitPoints = 200 });
         Add(new EntityDec
@@ -67,5 +68,19 @@ public static class GameDecs
         Add(new ActionAnimType { DecName = "InteractStanding" });
         Add(new BiomeDec { DecName = "TemperateForest" });
         Add(new BehaviorTreeDec { DecName = "Human" });
+    }
+
+    // The game's own materials that mods may reach for by path.
+    public static void RegisterResources()
+    {
+        const string Sway = "shader_type spatial;\nglobal uniform float game_time;\nuniform float sway_strength_x;\nuniform float sway_strength_z;\n" +
+            "void vertex() {\n    VERTEX.x += sin(game_time) * (COLOR.r * sway_strength_x);\n    VERTEX.z += cos(game_time) * (COLOR.r * sway_strength_z);\n}\n" +
+            "void fragment() {\n    ALBEDO = vec3(0.3, 0.5, 0.2);\n}\n";
+        const string Leaf = "shader_type spatial;\nvoid fragment() {\n    ALBEDO = vec3(0.25, 0.45, 0.2);\n}\n";
+        ResourceLoader.Register("res://Textures/Plants/GrassMat.tres", new ShaderMaterial { Shader = new Shader { Code = Sway } });
+        var leaf = new Shader { Code = Leaf };
+        foreach (var m in new[] { "BroadleafShrubMat", "AridShrubLeafMat", "FernLeafMat", "BerryBushMat", "PricklyPearMat", "PotatoMat", "CottonMat", "CactusMat" })
+            ResourceLoader.Register($"res://Textures/Plants/{m}.tres", new ShaderMaterial { Shader = leaf });
+        ResourceLoader.Register("res://Textures/Terrain/TerrainMaterial.tres", new StandardMaterial3D());
     }
 }

@@ -163,15 +163,16 @@ public sealed class SceneTree : MainLoop
     internal void Queue(Action a) => _deferred.Add(a);
 
     /// <summary>
-    /// One frame of delta seconds: the clock moves on, ProcessFrame is raised, then the deferred
-    /// calls and frees run.
+    /// One frame of delta seconds: the clock moves on, ProcessFrame is raised, the nodes process,
+    /// then the deferred calls and frees run.
     /// </summary>
-    public void Iterate(double delta)
+    public void Iterate(double delta, Action process = null)
     {
         Frames++;
         Msec += (ulong)Math.Round(delta * 1000);
         Fps = delta > 0 ? 1 / delta : 0;
         ProcessFrame?.Invoke();
+        process?.Invoke();
         while (_deferred.Count > 0)
         {
             var now = _deferred.ToList();
