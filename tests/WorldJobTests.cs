@@ -156,6 +156,9 @@ public class WorldJobTests
             Assert.True(Number(rain, @"emitters (\d+)") >= 1);
             Assert.True(Number(rain, @"sound rain ([\d.]+)") > 0.3);
             Assert.True((float)RenderingServer.GlobalShaderParameterGet("renrimex_wetness") > 0);
+            // The light patch tints the sun after the game has lit it, and fog goes on the environment.
+            Assert.True(Tree(GameRoot.MainNode).OfType<DirectionalLight3D>().First(l => l.Name == "Sun").LightColor.R < 1);
+            Assert.True(Tree(GameRoot.MainNode).OfType<WorldEnvironment>().First().Environment.FogEnabled);
             // Under the menu the player's own light comes back and the weather falls silent.
             var menu = Play.Do("save rainy", "load rainy");
             Assert.Matches(@"log: menu: no map, \d+ weather sound\(s\) stopped, light grid handed back \(1\.00\)", menu);
