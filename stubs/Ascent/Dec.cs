@@ -22,13 +22,10 @@ public static class Database<T> where T : Dec
     public static T Get(string name) => name != null && Named.TryGetValue(name, out var d) ? d : null;
 
     internal static void Add(T dec) => Named[dec.DecName] = dec;
-    internal static void Clear() => Named.Clear();
 }
 
 public static class Database
 {
-    static readonly List<Action> Clears = new();
-
     // A new definition of its type, under a name, in the database.
     public static T Create<T>(string name) where T : Dec, new()
     {
@@ -45,14 +42,6 @@ public static class Database
             var db = typeof(Database<>).MakeGenericType(t);
             db.GetMethod("Add", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
                 .Invoke(null, new object[] { dec });
-            var clear = db.GetMethod("Clear", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
-            Clears.Add(() => clear.Invoke(null, null));
         }
-    }
-
-    public static void Clear()
-    {
-        foreach (var c in Clears.ToList()) c();
-        Clears.Clear();
     }
 }

@@ -37,8 +37,6 @@ public class EntityDec : Dec.Dec
 public class ItemDec : EntityDec
 {
     public ItemDec() { EntityType = typeof(Item); }
-
-    public int StackLimit { get; set; } = 50;
 }
 
 public class ApparelDec : ItemDec
@@ -275,7 +273,6 @@ public class Loadout
 {
     readonly Dictionary<ItemDec, int> _counts = new();
     public void UpdateItemCount(ItemDec dec, int count) => _counts[dec] = count;
-    public int CountOf(ItemDec dec) => _counts.TryGetValue(dec, out var n) ? n : 0;
 }
 
 public sealed class Name
@@ -473,7 +470,6 @@ public class NeedDec : Dec.Dec { }
 public static class NeedDecOf
 {
     public static NeedDec Sleep => Dec.Database<NeedDec>.Get("Sleep");
-    public static NeedDec Food => Dec.Database<NeedDec>.Get("Food");
 }
 
 public class NeedTracker

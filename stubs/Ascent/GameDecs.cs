@@ -22,11 +22,9 @@ public static class GameDecs
     public static void Register()
     {
         Add(new FactionDec { DecName = "Player" });
-        Add(new FactionDec { DecName = "Wildlife" });
         Add(new StatDec { DecName = "MoveSpeed", BaseValue = 2f });
         Add(new StatDec { DecName = "PainSensitivity", BaseValue = 1f });
         Add(new NeedDec { DecName = "Sleep" });
-        Add(new NeedDec { DecName = "Food" });
         Add(new DamageTypeDec { DecName = "Blunt", InjuryLabel = "bruise", PainPerSeverity = 0.0125f });
         var parts = new Dictionary<string, BodyPartData>();
         foreach (var (key, label, hp) in new[]
@@ -44,9 +42,8 @@ public static class GameDecs
             ("Cook", "Cooking", new TaskWorker_Craft()),
         })
             Add(new TaskDec { DecName = task, Category = Database<WorkCategoryDec>.Get(work), TaskWorker = worker });
-        Add(new ItemDec { DecName = "Wood", StackLimit = 50 });
+        Add(new ItemDec { DecName = "Wood" });
         Add(new ApparelDec { DecName = "WorkClothes" });
-        Add(new ApparelDec { DecName = "Cloak" });
         Add(new EntityDec { DecName = "Campfire", HitPoints = 60 });
         Add(new EntityDec { DecName = "Bed", HitPoints = 60 });
         Add(new EntityDec { DecName = "CookingStation", HitPoints = 80 });

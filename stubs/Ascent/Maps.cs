@@ -68,7 +68,6 @@ public class RoomManager
     readonly List<Room> _rooms = new();
 
     public void Add(Room r) => _rooms.Add(r);
-    public void Clear() => _rooms.Clear();
 
     public IEnumerable<Room> Rooms(int level) => _rooms.Where(r => r.Tiles().Any(t => t.Y == level)).ToList();
 
@@ -209,7 +208,6 @@ public class OrderManager
     readonly Dictionary<Entity, OrderDec> _orders = new();
 
     public void SetOrder(Entity e, OrderDec order) => _orders[e] = order;
-    public bool HasOrder(Entity e, OrderDec order) => _orders.TryGetValue(e, out var o) && o == order;
     public IEnumerable<Entity> Ordered(OrderDec order) => _orders.Where(kv => kv.Value == order).Select(kv => kv.Key).ToList();
 }
 

@@ -44,7 +44,6 @@ public class Image : Resource
         new() { _pixels = new Color[width, height] };
 
     public void SetPixel(int x, int y, Color c) => _pixels[x, y] = c;
-    public Color GetPixel(int x, int y) => _pixels[x, y];
 }
 
 public class BaseMaterial3D : Material
@@ -153,7 +152,6 @@ public class GeometryInstance3D : Node3D
 
     public void SetInstanceShaderParameter(StringName name, Variant value) => _instance[name] = value.Obj;
     public void SetInstanceShaderParameter(StringName name, float value) => _instance[name] = value;
-    public object GetInstanceShaderParameter(StringName name) => _instance.TryGetValue(name, out var v) ? v : null;
 }
 
 public class MeshInstance3D : GeometryInstance3D
