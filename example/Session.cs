@@ -237,7 +237,10 @@ public sealed class Session
             string body = (clip != null ? $", clip {clip.DecName}" : "") + (tool != null ? $", holding {tool.DecName}" : "")
                 + (hauled != null ? $", carrying {hauled.StackCount} {hauled.Dec.DecName}" : "");
             if (h.Health is ComplexHealthTracker ht) health += $", pain {ht.Pain:0.00}, {ht.AllInjuries.Count()} injuries";
-            _out.WriteLine($"  {h.Name.FullName} at {tile} {place}, task {h.ActiveTask?.GetType().Name ?? "-"}{body}; " +
+            // The card says what the task is about when it says more than its kind.
+            string card = h.ActiveTask?.InfoReadoutString;
+            string task = (h.ActiveTask?.GetType().Name ?? "-") + (card != null && card != h.ActiveTask.GetType().Name ? $" ({card})" : "");
+            _out.WriteLine($"  {h.Name.FullName} at {tile} {place}, task {task}{body}; " +
                 $"moods [{string.Join(", ", h.Mood.ConditionalEffects.Select(m => m.Label))}]; " +
                 $"needs [{string.Join(", ", h.Needs.All.Select(x => $"{x.Need.DecName} {x.Value:0.00}"))}]; {health}");
         }

@@ -128,11 +128,16 @@ public class Task
     // The same kind of task for the same agent: the game's test for a task handed out again.
     public bool IsEquivalent(Task other) => other != null && other.GetType() == GetType() && other.Agent == Agent;
 
-    // One step: a failed condition ends the task, else the current toil works.
+    // One step: a failed condition ends the task, else the agent turns to the current toil's
+    // facing and the toil works.
     public bool Step(double deltaTime)
     {
         if (FailConditions.Any(c => c.Evaluate())) { _at = Toils.Count; return true; }
-        if (CurrentToil is { } t && t.DoWork(deltaTime)) _at++;
+        if (CurrentToil is { } t)
+        {
+            Agent.Rotation = new Vector3(Agent.Rotation.X, t.GetFacingAngle(), Agent.Rotation.Z);
+            if (t.DoWork(deltaTime)) _at++;
+        }
         return IsDone;
     }
 }
