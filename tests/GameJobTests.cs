@@ -89,7 +89,9 @@ public class GameJobTests
         Assert.Equal((double)report["AirC"], tempAt(15.5, 1, 10.5));
         // Inside the finished room the room's own temperature is read.
         Assert.NotEqual((double)report["AirC"], tempAt(4.5, 1, 3.5));
-        Assert.Contains("event: LightningStrike X=", Play.Do("menu Lightning strike near a colonist"));
+        // A strike where the camera looks, on open ground away from everyone.
+        Ascent.Maps.CameraManager.Target.Position = new Godot.Vector3(18.5f, 1, 2.5f);
+        Assert.Contains("event: LightningStrike X=18.5, Y=1, Z=2.5, HitPawn=False", Play.Do("trigger strike cam"));
     }
 
     [Fact]
