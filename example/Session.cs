@@ -125,6 +125,10 @@ public sealed class Session
                 _clocks[arg] = World.Active.Time.CurrentTime;
                 _out.WriteLine("saved to " + arg);
                 break;
+            case "load" when !_clocks.ContainsKey(arg):
+                // Only a slot this session saved is loaded; the world stays as it is.
+                _out.WriteLine("no save " + arg);
+                break;
             case "load":
                 // A load goes back through the main menu and reopens the world from the save.
                 var world = World.Active;

@@ -74,6 +74,8 @@ public class GameJobTests
         Assert.Contains("log: loaded ", loaded);
         Assert.Contains("Wood: 6/10 logs", loaded);
         Assert.Equal(set, Target(loaded));
+        // A slot never saved loads nothing and leaves the thermostat as it is.
+        Assert.Equal(set, Target(Play.Do("load nosuch", "readout AshWeather_ElectricHeater")));
         // The weather goes on from the saved state: the same states and random streams.
         string Weather(string text, string why) =>
             Regex.Match(text, $@"report \({why}\) home: (\S+ -> \S+) .* (rng \d+/\d+)").Result("$1 $2");
