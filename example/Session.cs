@@ -135,7 +135,7 @@ public sealed class Session
                 Game.CloseWorld();
                 LoaderSide.CloseWorld();
                 Frame();
-                if (_clocks.TryGetValue(arg, out var clock)) world.Time.CurrentTime = clock;
+                world.Time.CurrentTime = _clocks[arg];
                 _out.WriteLine(LoaderSide.Load(arg) ? "loaded " + arg : "no save " + arg);
                 Game.StartWorld(world);
                 Frame();
