@@ -22,7 +22,7 @@ public static class Calendar
     public static int Day(double sec) => (int)Math.Floor(sec / SecPerDay);
 
     public static Season SeasonOf(double sec) =>
-        (Season)Mod(Day(sec) / DaysPerSeason, SeasonsPerYear);
+        (Season)(DayOfYear(sec) / DaysPerSeason);
 
     public static int Year(double sec) => (int)Math.Floor(Days(sec) / DaysPerYear);
 

@@ -39,7 +39,8 @@ internal static class HandLoad
     static readonly Func<Agent, Item, Job>[] Stations = { ClimateDevices.HandJob };
 
     /// <summary>
-    /// Both tables hold their keys weakly, so entries go with the toil or item and need no removal.
+    /// Both tables hold their keys weakly, so entries go with the toil or item; a spent item leaves
+    /// its table when the clip ends.
     /// </summary>
     static readonly ConditionalWeakTable<ToilDropItem, Job> Jobs = new();
     static readonly ConditionalWeakTable<Item, Job> Spent = new();
@@ -134,14 +135,15 @@ internal static class HandLoad
             if (!job.Given && p >= job.At)
             {
                 job.Given = true;
-                Spent.Add(job.Item, job);                        // FailOnMissingInventoryItem no longer fails on it
+                Spent.AddOrUpdate(job.Item, job);                // FailOnMissingInventoryItem no longer fails on it
                 // A destroyed station skips Done, but the item still counts as spent.
                 if (___Agent is Human h && !job.Station.IsDestroyed)
                     job.Done?.Invoke(h);
             }
             // The original DoWork never runs for a hand load. The toil reports done only once
-            // progress reaches 1.
+            // progress reaches 1, and the item's absence counts as a failure again after it.
             if (p < 1f) return false;
+            Spent.Remove(job.Item);
             __result = true;
             return false;
         }

@@ -64,9 +64,9 @@ internal static class Toast
         ulong now = Godot.Time.GetTicksMsec();
         // An expired label is hidden before the queue is checked, so the next announcement can
         // appear on the same tick.
-        if (_label != null && _label.Visible && now >= _until) _label.Visible = false;
+        if (GodotObject.IsInstanceValid(_label) && _label.Visible && now >= _until) _label.Visible = false;
         // Only one announcement shows at a time. Others wait in order while the label is visible.
-        if (Pending.Count == 0 || (_label != null && _label.Visible)) return;
+        if (Pending.Count == 0 || (GodotObject.IsInstanceValid(_label) && _label.Visible)) return;
         if (!Ensure()) return;
         _label.Text = Pending.Dequeue();
         _label.Visible = true;

@@ -75,8 +75,9 @@ internal static class EffectsDriver
     /// <summary>A pawn's rest fraction, or 1 if none is recorded.</summary>
     public static float RestOf(Agent a) => a is Human h && _rest.TryGetValue(h, out var f) ? f : 1f;
 
-    /// <summary>A plant's growth fraction (1 = unaffected). Plants that are not sown crops grow at the wild rate.</summary>
-    public static float GrowthOf(Entity e) => e is Plant p && _growth.TryGetValue(p, out var f) ? f : WildFactor;
+    /// <summary>A plant's growth fraction (1 = unaffected). Plants that are not sown crops grow at the wild rate
+    /// on the weather's map, and unaffected elsewhere.</summary>
+    public static float GrowthOf(Entity e) => e is Plant p && _growth.TryGetValue(p, out var f) ? f : e?.Map == ActiveMap ? WildFactor : 1f;
 
     /// <summary>
     /// A crop visited in the last pass has its own note. Other plants on the weather's map get the
@@ -338,7 +339,7 @@ internal static class FruitGrowthPatch
     {
         float delta = value - ___fruitGrowth;
         if (delta <= 0 || delta > 0.01f || !Tunables.Crops || !EffectsDriver.On) return;   // regressing, a reset, or a jump
-        // If the carrier's entity is not a Plant, GrowthOf returns the wild factor.
+        // If the carrier's entity is not a Plant, GrowthOf returns the wild factor on the weather's map.
         float f = EffectsDriver.GrowthOf(___Entity);
         if (f != 1) value = ___fruitGrowth + delta * f;
     }

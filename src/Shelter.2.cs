@@ -96,7 +96,7 @@ internal static class ShelterSeek
                         continue;
                     foreach (Vector3I t in room.Tiles())
                     {
-                        if (Shelter.Sheltered(map, t))
+                        if (fresh.Count < MaxTiles && Shelter.Sheltered(map, t))
                             fresh.Add(t);
                         if (fresh.Count >= MaxTiles)
                             break;

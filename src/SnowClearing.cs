@@ -303,9 +303,10 @@ internal static class SnowClearing
         // direction from the current stand.
         cand = cand.OrderBy(n => Mathf.Atan2(n.ToWorldSpace().Z - centre.Z, n.ToWorldSpace().X - centre.X)).ToList();
         // IndexOf gives -1 when the current stand is a diagonal one from TryStand. The walk then
-        // starts at the first candidate, because (-1 + 1 + Count) % Count is 0.
+        // starts at the first candidate, because (-1 + 1 + Count) % Count is 0, and tries them all;
+        // otherwise it ends back at the current stand.
         int i = cand.IndexOf(job.Stand);
-        for (int k = 1; k < cand.Count; k++)
+        for (int k = 1; k <= cand.Count; k++)
         {
             var n = cand[(i + k + cand.Count) % cand.Count];
             if (h.PathFinder.IsPathReachable(n.ToWorldSpace(), Pathfinder.PathEndBehavior.Adjacent))
@@ -324,8 +325,8 @@ internal static class SnowClearing
     {
         // After SpotSeconds of sweep time at one stand, try the next stand round the panel.
         // Clearing at makes this call count as not there, so a move task is handed out instead of
-        // another idle one.
-        if (job.SpotFrom >= 0 && job.AnimTime - job.SpotFrom >= SpotSeconds) { MoveOn(h, job); at = default; }
+        // another idle one. Where MoveOn keeps the stand, its spot clock starts again on arrival.
+        if (job.SpotFrom >= 0 && job.AnimTime - job.SpotFrom >= SpotSeconds) { job.SpotFrom = -1; MoveOn(h, job); at = default; }
         var drift = h.PositionWorld - job.StandAt;
         drift.Y = 0;
         // Arrived means on the stand tile and within 0.12 of StandAt horizontally. After two move

@@ -168,7 +168,7 @@ internal static class Warmth
         List<(Room Room, double Felt, Vector3I[] Tiles)> rooms = Rooms.All().ToList();
         var mine = rooms.FirstOrDefault(r => ReferenceEquals(r.Room, hereRoom));
         if (mine.Room != null && Suits(mine.Felt))
-            chosen = Near(mine.Tiles, here, 6).FirstOrDefault();
+            chosen = Near(mine.Tiles, here, 6).Cast<Vector3I?>().FirstOrDefault();
         if (chosen != null) suits = true;
         if (chosen == null)
         {
@@ -190,7 +190,7 @@ internal static class Warmth
                 chosen = Reachable(h, warmer);
                 // No room is much better than their own, so they stay in it.
                 if (chosen == null && mine.Room != null && !rooms.Any(r => cold ? r.Felt > mine.Felt + 3.0 : r.Felt < mine.Felt - 3.0))
-                    chosen = Near(mine.Tiles, here, 6).FirstOrDefault();
+                    chosen = Near(mine.Tiles, here, 6).Cast<Vector3I?>().FirstOrDefault();
                 // Only the cold are sent to a fire outdoors.
                 if (chosen == null && cold)
                     chosen = Reachable(h, OpenFireTiles(map, here));

@@ -57,6 +57,12 @@ public class WorldJobTests
             Assert.DoesNotContain("buried in ash", Readout(cotton));
             Assert.Equal(held, potato.Growth);
             Assert.True(cotton.Growth > grown);
+            // A plant on another map grows as it would, whatever the weather here.
+            var away = (Plant)Dec.Database<EntityDec>.Get("Grass").MakeEntity();
+            away.Spawn(new Ascent.Maps.Map(), Vector3.Zero);
+            away.Growth = 0.5f;
+            away.Growth = 0.505f;
+            Assert.Equal(0.505f, away.Growth);
             Play.Do("menu End the severe event", "menu Start now: acid rain", "run 3");
             Assert.True(potato.Growth < 0.4f);
         }
@@ -66,12 +72,12 @@ public class WorldJobTests
     [Fact]
     public void SnowCutsSolarPowerUntilColonistsSweepItOff()
     {
-        var kai = Play.Spawn("Kai Sweep", 15, 10, drafted: false, "Construction");
-        try { Sweep(); }
-        finally { kai.Destroy(); }
+        Human kai = null;
+        try { Sweep(() => kai = Play.Spawn("Kai Sweep", 15, 10, drafted: false, "Construction")); }
+        finally { kai?.Destroy(); }
     }
 
-    static void Sweep()
+    static void Sweep(Action comeOut)
     {
         Play.Do("menu End the severe event", "menu Set weather: Overcast");
         Play.RunTo(9);
@@ -80,6 +86,8 @@ public class WorldJobTests
         Assert.Contains("Snow: 60 % (to be cleared)", snowed);
         // 0.6 of snow takes half the output.
         Assert.InRange(Number(snowed, @"Output: (\d+) W"), 0.3 * clear, 0.75 * clear);
+        // Kai comes out once the snow is down, so his first ask for work finds it.
+        comeOut();
         var swept = Play.Do("run 3", "trigger panelsnow");
         Assert.Matches(@"log: snow clearing: Kai goes to clear SolarPanel@1[46],1,8", swept);
         Assert.Matches(@"log: snow clearing: Kai sweeps SolarPanel@1[46],1,8 \(clip AshWeather_SnowSweep", swept);
@@ -106,11 +114,13 @@ public class WorldJobTests
         var wood = (Item)Dec.Database<EntityDec>.Get("Wood").MakeEntity();
         wood.StackCount = 10;
         wood.Spawn(hal.Map, hal.PositionWorld + new Vector3(0, 0, 1));
-        try { Refuel(); }
-        finally { hal.Destroy(); wood.Destroy(); }
+        // The others are drafted for the second round, so Hal hauls alone.
+        var others = hal.Map.GetSpawnedEntities<Human>().Where(h => h != hal && !h.Combat.IsDrafted).ToList();
+        try { Refuel(hal, others); }
+        finally { others.ForEach(h => h.Combat.IsDrafted = false); hal.Destroy(); wood.Destroy(); }
     }
 
-    static void Refuel()
+    static void Refuel(Human hal, List<Human> others)
     {
         var burnt = Play.Do("trigger fuelbraziers 10", "readout AshWeather_Brazier", "run 5", "readout AshWeather_Brazier");
         Assert.Contains("Wood: 9/10 logs", burnt);
@@ -124,6 +134,21 @@ public class WorldJobTests
             seen = Play.Do("run 0.05", "colonists");
         Assert.Contains("clip AshWeather_Brazier_Refuel, holding AshWeather_ToolLog", seen);
         Assert.Matches(@"log: brazier: \w+ loaded \d+ logs into the brazier at 3,1,4", seen + Play.Do("run 1"));
+        // Filled while the wood is on its way, the brazier takes none and the stack stays in hand;
+        // once out of hand it is missed, and fetched again it goes in by hand once more.
+        others.ForEach(h => h.Combat.IsDrafted = true);
+        seen = Play.Do("trigger fuelbraziers 0");
+        for (int i = 0; i < 200 && !seen.Contains("Hal fetches"); i++) seen = Play.Do("run 0.05");
+        Play.Do("trigger fuelbraziers 9.4");
+        for (int i = 0; i < 200 && hal.ActiveTask is not Ascent.AI.TaskDropInventoryItem; i++) Play.Do("run 0.05");
+        Play.Do("run 1");
+        var rest = hal.Inventory.StoredItems.Single();
+        Item dropped = null;
+        Assert.True(hal.Inventory.TryDropItem(rest, rest.StackCount, ref dropped, true, true));
+        Assert.True(new Ascent.AI.FailOnMissingInventoryItem(hal, rest).Evaluate());
+        seen = Play.Do("trigger fuelbraziers 0");
+        for (int i = 0; i < 200 && !rest.IsDestroyed; i++) seen += Play.Do("run 0.05");
+        Assert.Matches(@"log: brazier: Hal loaded \d+ logs into the brazier at 3,1,4", seen + Play.Do("trigger fuelbraziers 10"));
     }
 
     [Fact]
