@@ -14,22 +14,6 @@ using Godot;
 
 namespace AshWeather
 {
-    public class TaskWorker_ClearPanelSnow : TaskWorker
-    {
-        public override bool TryGetTaskFor(Agent agent, out global::Ascent.AI.Task task)
-        {
-            try { return SnowClearing.TryGetTaskFor(agent, out task); }
-            catch (Exception e)
-            {
-                // Never let a clearing failure take the colonist's whole search
-                // down; he just falls through to the next kind.
-                WeatherMod.LogOnce("snowclear", "snow clearing: worker failed: " + e.Message);
-                task = null;
-                return false;
-            }
-        }
-    }
-
     /// <summary>Thermostats: every electric heater and cooler the player builds has one.</summary>
     static class Thermostat
     {
@@ -154,36 +138,6 @@ namespace AshWeather
                 foreach (var btn in new[] { dn, up })
                     if (btn != null) btn.SizeFlagsHorizontal = Godot.Control.SizeFlags.ShrinkBegin;
             }
-        }
-    }
-
-    static class Tutorials
-    {
-        internal const string Calendar = "AshWeather_Calendar";
-        internal const string Frost = "AshWeather_Frost";
-        internal const string Exposure = "AshWeather_Exposure";
-
-        static readonly System.Collections.Generic.HashSet<string> Shown =
-            new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
-
-        internal static void Show(string name)
-        {
-            if (Shown.Contains(name)) return;
-            try
-            {
-                // A tutorial the game already lists as unlocked is marked and not shown again.
-                foreach (var t in TutorialManager.UnlockedTutorials)   // the game's own used-list, by name
-                    if (t?.DecName == name) { Shown.Add(name); return; }
-                var dec = Dec.Database<TutorialDec>.Get(name);
-                if (dec == null) { WeatherMod.Log("tutorial: " + name + " is missing from the dec database"); Shown.Add(name); return; }  // retry would nag every turn
-                // Returns without marking the name, so the tutorial can still be shown once
-                // tutorials are enabled.
-                if (!Settings.Active.GeneralSettings.EnableTutorial) return;   // the game's own switch, read not written
-                TutorialManager.UnlockTutorial(dec);
-                WeatherMod.Log("tutorial: showed " + name);
-                Shown.Add(name);
-            }
-            catch (Exception e) { WeatherMod.Log("tutorial: showing " + name + " failed: " + e.Message); Shown.Add(name); }  // one failure must not be retried every turn
         }
     }
 }
