@@ -22,11 +22,11 @@ internal static class Alerts
 
     public static void Update()
     {
-        var weather = Database<AlertDec>.Get(SevereName);
+        var alert = Database<AlertDec>.Get(SevereName);
         var ev = SevereEvents.Of(SevereDriver.Active);
         // The text is rewritten only when the front's kind changes; with no event or no alert
         // entry nothing changes.
-        if (weather == null || ev == null || _severeShown == ev.Kind)
+        if (alert == null || ev == null || _severeShown == ev.Kind)
             return;
         // Switching straight from one kind to another hides the alert for two ShouldDisplay calls,
         // so it reappears with the new title.
@@ -34,8 +34,8 @@ internal static class Alerts
             HideSevere = 2;
 
         _severeShown = ev.Kind;
-        weather.Label = ev.Title;
-        weather.Description = ev.Advice;
+        alert.Label = ev.Title;
+        alert.Description = ev.Advice;
     }
 
     /// <summary>

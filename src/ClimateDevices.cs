@@ -264,9 +264,9 @@ internal static class ClimateDevices
                             return false;
                         }
                         Item dropped = null;
-                        foreach (Item spoken in human.Inventory.StoredItems.Where(i => i.ItemDec == wood).ToList())
+                        foreach (Item stack in human.Inventory.StoredItems.Where(i => i.ItemDec == wood).ToList())
                         {
-                            human.Inventory.TryDropItem(spoken, spoken.StackCount, ref dropped, true, true);
+                            human.Inventory.TryDropItem(stack, stack.StackCount, ref dropped, true, true);
                         }
                         return false;
                     }

@@ -361,24 +361,24 @@ internal static class ClimateVisuals
                 // Without a mesh no Live entry is made, so the flame's particles stay hidden.
                 if (MeshFor(props, piece.Suffix) is not { } mesh)
                     return;
-                var devs = new MeshInstance3D
+                var pieceNode = new MeshInstance3D
                 {
                     Name = piece.Suffix.TrimStart('_'),
                     Mesh = mesh,
                     MaterialOverride = __result.MaterialOverride,
                     Position = piece.Pivot,
                 };
-                __result.AddChild(devs);
+                __result.AddChild(pieceNode);
 
                 // a build site or other non-static owner shows the piece
                 // but never animates it; an unlit flame stays hidden
                 if (___Owner is not StaticEntity owner || ___Owner is BuildSite)
                 {
                     if (piece.Suffix == "_Flame")
-                        devs.Visible = false;
+                        pieceNode.Visible = false;
                     return;
                 }
-                var live = new Live { Node = devs, Owner = owner, Fire = fire };
+                var live = new Live { Node = pieceNode, Owner = owner, Fire = fire };
 
                 if (ClimateVisuals.SoundOf.TryGetValue(piece.Suffix, out string soundId)
                     && ClimateVisuals.StreamFor(soundId) is { } hum)
@@ -393,7 +393,7 @@ internal static class ClimateVisuals
                         MaxDistance = 28,
                         VolumeDb = -80,
                     };
-                    devs.AddChild(live.Hum);
+                    pieceNode.AddChild(live.Hum);
                 }
 
                 // the flame and the coils get their own glow material: the
@@ -416,7 +416,7 @@ internal static class ClimateVisuals
                             EmissionOperator = BaseMaterial3D.EmissionOperatorEnum.Multiply,
                             EmissionEnergyMultiplier = 0,
                         };
-                        devs.MaterialOverride = (Material)live.Glow;
+                        pieceNode.MaterialOverride = (Material)live.Glow;
                     }
                 }
                 Running.Add(live);

@@ -67,12 +67,12 @@ public static class Effects
 
     /// <summary>
     /// A plant's growth fraction. Indoors only the room's temperature counts; outdoors a sown crop
-    /// also follows the season and drought. Ash from an acid storm stops it.
+    /// also follows the season and drought. Ash from an ash storm stops it.
     /// </summary>
     public static double Growth(bool sown, bool indoors, Season season, double feltC,
-        double dryHours, bool acidHit)
+        double dryHours, bool buried)
     {
-        if (acidHit) return 0;
+        if (buried) return 0;
         double g = TemperatureGrowth(feltC);
         if (indoors || !sown) return g;
         g *= SeasonGrowth[(int)season];

@@ -30,16 +30,16 @@ static class LightPatch
             // Within 0.001 of light 1 with no tint and no flash, the fields keep what Update
             // wrote.
             if (System.Math.Abs(l.Light - 1) < 0.001 && l.TintAmount < 0.001 && flash <= 0) return;
-            var w = Presentation.C(l.Tint); float e = (float)l.Light, a = (float)l.TintAmount;
+            var tint = Presentation.ToColor(l.Tint); float e = (float)l.Light, a = (float)l.TintAmount;
             if (___sun != null)
             {
                 // Example: energy 2, light 0.5 and flash 0.5 give 1 + 2 = 3.
                 ___sun.LightEnergy = ___sun.LightEnergy * e + (float)(flash * 4.0); // night+flash lights up too
-                ___sun.LightColor = ___sun.LightColor.Lerp(w, a);
+                ___sun.LightColor = ___sun.LightColor.Lerp(tint, a);
                 // Only switched on here; hiding it again is left to Update.
                 if (flash > 0 && !___sun.Visible) ___sun.Visible = true; // below the horizon at night
             }
-            if (___moon != null) { ___moon.LightEnergy *= e; ___moon.LightColor = ___moon.LightColor.Lerp(w, a); }
+            if (___moon != null) { ___moon.LightEnergy *= e; ___moon.LightColor = ___moon.LightColor.Lerp(tint, a); }
             var envi = ___environment?.Environment;
             if (envi != null)
             {
@@ -47,7 +47,7 @@ static class LightPatch
                 var amb = envi.AmbientLightColor;
                 // The tint is scaled by the ambient's own brightness, so tinting shifts hue
                 // without brightening.
-                var scaled = amb.Lerp(w * envi.AmbientLightColor.V, a);
+                var scaled = amb.Lerp(tint * envi.AmbientLightColor.V, a);
                 // Light 1 keeps full ambient, 0.5 gives 0.8 and 0 gives 0.6, so ambient never
                 // drops below 60%.
                 envi.AmbientLightColor = scaled * (0.6f + 0.4f * e); // brightness matters more than hue for ambient

@@ -21,10 +21,10 @@ internal static class RestMarkPatch
         // its Postfix cannot scale another survivor's sleep.
         Sleeping = null;
         if (!Tunables.Walk || !EffectsDriver.On || ___Agent == null) return;
-        var heat = EffectsDriver.RestOf(___Agent);
-        if (heat >= 1f) return;          // a full night's rest: nothing to scale
+        var rest = EffectsDriver.RestOf(___Agent);
+        if (rest >= 1f) return;          // a full night's rest: nothing to scale
         Sleeping = ___Agent.Needs;
-        Factor = heat;
+        Factor = rest;
     }
 
     private static void Postfix() => Sleeping = null;

@@ -42,8 +42,8 @@ internal static class OutdoorWork
         }
         // A survivor in a mental state is left to it.
         if (h.Mental?.InMentalState == true) return false;
-        bool armed = h.Combat != null && h.Combat.IsDrafted;
-        return Behaviour.ShouldHoldOutdoorWork(Tunables.StopOutdoorWork && EffectsDriver.On, w.Active, w.SevereStrength(w.LastStep), h.Faction == FactionDecOf.Player, armed);
+        bool drafted = h.Combat != null && h.Combat.IsDrafted;
+        return Behaviour.ShouldHoldOutdoorWork(Tunables.StopOutdoorWork && EffectsDriver.On, w.Active, w.SevereStrength(w.LastStep), h.Faction == FactionDecOf.Player, drafted);
     }
 
     public static bool Outdoors(Map map, Task task)
@@ -76,13 +76,13 @@ internal static class OutdoorWork
     static FieldInfo[] TargetsOf(Type type)
     {
         if (Targets.TryGetValue(type, out var found)) return found;
-        var found_list = new List<FieldInfo>();
+        var fields = new List<FieldInfo>();
         // The walk stops before Task itself. DeclaredOnly lists each level's fields once, and the
         // result is cached per type.
         for (var t = type; t != null && t != typeof(Task); t = t.BaseType)
-            found_list.AddRange(t.GetFields(BindingFlags.DeclaredOnly | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+            fields.AddRange(t.GetFields(BindingFlags.DeclaredOnly | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
                 .Where(f => typeof(Entity).IsAssignableFrom(f.FieldType) || f.FieldType == typeof(Vector3I)));
-        return Targets[type] = found_list.ToArray();
+        return Targets[type] = fields.ToArray();
     }
 
     /// <summary>The best work this man can do without stepping outside, by his own priorities.</summary>

@@ -197,9 +197,9 @@ internal static class EffectsDriver
         var haz = SevereEvents.Of(sim.Active);
         // Acid effects count only above half strength. PlantsStop zeros the wild growth fraction,
         // and Acid rots exposed crops.
-        bool acidRain = haz != null && haz.PlantsStop && sim.SevereStrength(sim.LastStep) > 0.5;
+        bool plantsStop = haz != null && haz.PlantsStop && sim.SevereStrength(sim.LastStep) > 0.5;
         bool acid = haz != null && haz.Acid && sim.SevereStrength(sim.LastStep) > 0.5;
-        WildFactor = acidRain ? 0f : (float)Effects.TemperatureGrowth(sim.AirC);
+        WildFactor = plantsStop ? 0f : (float)Effects.TemperatureGrowth(sim.AirC);
         var growth = new System.Collections.Generic.Dictionary<Plant, float>();
         var note = new System.Collections.Generic.Dictionary<Plant, string>();
         var cold = new System.Collections.Generic.List<Plant>();
@@ -214,9 +214,9 @@ internal static class EffectsDriver
             // blackboard, entry or non-string value gives no traits. "frost" exempts a crop from
             // frost setback and kill, and "ash" from acid stopping growth.
             string traits = hardiness != null && hardiness.TryGetValue(p.PlantDec.DecName, out var rv) ? rv as string ?? "" : "";
-            bool frosty = traits.Contains("frost");
-            bool ash = traits.Contains("ash");
-            bool acidHit = acidRain && !ash;
+            bool frostHardy = traits.Contains("frost");
+            bool ashHardy = traits.Contains("ash");
+            bool buried = plantsStop && !ashHardy;
             bool sheltered = Shelter.Sheltered(map, tile);
             bool indoors = sheltered && Shelter.Indoors(map, tile);
             double felt;
@@ -224,16 +224,16 @@ internal static class EffectsDriver
             // air, and open ground takes it as is.
             if (indoors && Rooms.TryTemp(map, tile, out double roomAir)) felt = roomAir;
             else felt = sheltered ? Temperature.Felt(sim.AirC, true, indoors, 0) : sim.AirC;
-            double g = Effects.Growth(true, indoors, season, felt, sim.DryHours, acidHit);
+            double g = Effects.Growth(true, indoors, season, felt, sim.DryHours, buried);
             growth[p] = (float)g;
 
-            string self = indoors ? $"indoors, {felt:0} °C" : $"{Calendar.NameOf(season).ToLowerInvariant()}, {felt:0} °C";
-            if (!indoors && season == Season.LongGreen && sim.DryHours >= 144) self += ", drought";
-            if (!indoors && acidHit) self += ", buried in ash";
-            if (frosty && Effects.Freezing(true, indoors, felt)) self += ", hardy: frost doesn't set it back";
+            string detail = indoors ? $"indoors, {felt:0} °C" : $"{Calendar.NameOf(season).ToLowerInvariant()}, {felt:0} °C";
+            if (!indoors && season == Season.LongGreen && sim.DryHours >= 144) detail += ", drought";
+            if (!indoors && buried) detail += ", buried in ash";
+            if (frostHardy && Effects.Freezing(true, indoors, felt)) detail += ", hardy: frost doesn't set it back";
             if (acid && !sheltered)
             {
-                self += ", acid rain";
+                detail += ", acid rain";
                 // Rot is 0.1 growth per hour, floored at 0, so 0.5 after 2 hours is 0.3. It writes
                 // Growth downward, which the growth patch passes through unscaled.
                 if (On && Tunables.Crops && dtH > 0 && p.Growth > 0)
@@ -243,11 +243,11 @@ internal static class EffectsDriver
 
             // Frost hours build up even with effects off, and only the damage below is gated on
             // On. Fruit is lost once a crop has frozen for an hour or more.
-            if (!frosty && Tunables.CropsDie && Effects.Freezing(true, indoors, felt))
+            if (!frostHardy && Tunables.CropsDie && Effects.Freezing(true, indoors, felt))
             {
                 double t = (_frost.TryGetValue(p, out var fs) ? fs : 0) + dtH;
                 _frost[p] = t;
-                self += ", frost: growth setting back";
+                detail += ", frost: growth setting back";
                 if (On && Tunables.Crops && dtH > 0)
                 {
                     if (p.Growth > 0) { p.Growth = (float)Effects.Frosted(p.Growth, dtH); setBack++; }
@@ -262,16 +262,16 @@ internal static class EffectsDriver
 
             // Six hours of hard freeze marks a crop for killing. The kill runs after the pass, and
             // only with effects and crops on.
-            if (!frosty && Tunables.CropsDie && Effects.HardFreezing(true, indoors, felt))
+            if (!frostHardy && Tunables.CropsDie && Effects.HardFreezing(true, indoors, felt))
             {
                 double t = (_hard.TryGetValue(p, out var hf) ? hf : 0) + dtH;
                 _hard[p] = t;
                 if (t >= 6) cold.Add(p);
-                else self += ", hard freeze: dying";
+                else detail += ", hard freeze: dying";
             }
             else _hard.Remove(p);
 
-            note[p] = $"Weather: growth ×{g:0.00} ({self})";
+            note[p] = $"Weather: growth ×{g:0.00} ({detail})";
         }
         // Drop a plot's memory once its plant is gone.
         foreach (var k in System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(_frost.Keys, k => !growth.ContainsKey(k)))) _frost.Remove(k);

@@ -180,7 +180,7 @@ namespace AshWeather
         /// </summary>
         public static void HoldBolts(int ms) { Bolts.HoldMs = System.Math.Max(50, ms); }
 
-        static string _fpsLabel;   // averaging window, set by fps_probe
+        static string _fpsLabel;   // the running probe's label, set by StartFps
         static double _fpsUntil, _fpsSum; static int _fpsN;
         /// <summary>
         /// The window's end is kept in engine milliseconds, the same clock FpsFrame is given.
@@ -215,7 +215,7 @@ namespace AshWeather
             RenderingServer.GlobalShaderParameterAdd(name, RenderingServer.GlobalShaderParameterType.Float, value);
         }
 
-        internal static Color C(Rgb c)
+        internal static Color ToColor(Rgb c)
         {
             return new Color((float)c.R, (float)c.G, (float)c.B, 1f);
         }
@@ -478,7 +478,7 @@ float renrimex_vnoise(vec2 p) {
                 if (env.FogEnabled != on) env.FogEnabled = on;
                 if (!on) return;
                 env.FogDensity = (float)l.Fog;
-                env.FogLightColor = C(l.FogColor);
+                env.FogLightColor = ToColor(l.FogColor);
                 env.FogLightEnergy = (float)(Daylight * l.Light);
             }
         }

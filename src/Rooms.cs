@@ -179,16 +179,16 @@ internal static class Rooms
                 var on = On(e, src.when, worked);
                 // A damp source holds the room at least at the passive floor for the
                 // outside air and its wetness, where that is warmer than its own cap.
-                var w = src.when == HeatWhen.Damp
+                var capC = src.when == HeatWhen.Damp
                     ? System.Math.Max(src.cap, Temperature.PassiveFloorC(airC, sim.Wetness, Temperature.EffectivenessOf(name))) : src.cap;
                 // A thermostat overrides both the cap and the damp floor.
-                if (Thermostat.Has(e)) w = Thermostat.Target(e); // a set thermostat is a set temperature
+                if (Thermostat.Has(e)) capC = Thermostat.Target(e); // a set thermostat is a set temperature
                 // Every source is named, including those that are off. Only sources that are on
                 // reach heatIn.
                 if (_states.TryGetValue(room, out var rs)) rs.SourceNames += name + (on ? "" : " (off)") + " ";
                 if (!on) continue;
                 if (!heatIn.TryGetValue(room, out var l)) heatIn[room] = l = new List<HeatSource>();
-                l.Add(new HeatSource(src.gain, w));
+                l.Add(new HeatSource(src.gain, capC));
             }
         }
         catch (System.Exception e) { WeatherMod.LogOnce("roomheat", "rooms: could not find the heat sources: " + e.Message); }

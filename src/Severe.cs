@@ -234,12 +234,12 @@ public static class SevereEvents
         // Each fall field targets the event's precip only for its own kind of fall and 0 for every
         // other kind. Acid rain, for example, pulls Water toward 0.5 and SnowFall, AshFall and
         // Dust toward 0.
-        double fall = d.Fall == Fall.Water ? d.Precip : 0;
+        double water = d.Fall == Fall.Water ? d.Precip : 0;
         double snow = d.Fall == Fall.Snow ? d.Precip : 0;
         double ash  = d.Fall == Fall.Ash  ? d.Precip : 0;
         // Dust targets a full 1.0 rather than Precip, because the dust storm's Precip is 0.
         double dust = d.Fall == Fall.Dust ? 1.0      : 0;
-        c.Water    = Lerp(c.Water,    fall, t);
+        c.Water    = Lerp(c.Water,    water, t);
         c.SnowFall = Lerp(c.SnowFall, snow, t);
         c.AshFall  = Lerp(c.AshFall,  ash,  t);
         c.Dust     = Lerp(c.Dust,     dust, t);
@@ -307,7 +307,7 @@ public sealed class SevereScheduler : ISevereScheduler
         int pick = ctx.Rng.Pick(w);
         // This draw happens even when nothing is picked, so every plan consumes the same number of
         // random draws.
-        double hours = ctx.Rng.Range(0.0, 1.0);
+        double lengthDraw = ctx.Rng.Range(0.0, 1.0);
 
         // A non-positive pick yields a None event that starts and ends at t.
         if (pick <= 0) return new SevereEvent { Kind = SevereKind.None, StartsAt = t, EndsAt = t };
@@ -318,7 +318,7 @@ public sealed class SevereScheduler : ISevereScheduler
         {
             Kind    = (SevereKind)pick,
             StartsAt = t,
-            EndsAt   = t + (d.MinHours + (d.MaxHours - d.MinHours) * hours) * 3600.0,
+            EndsAt   = t + (d.MinHours + (d.MaxHours - d.MinHours) * lengthDraw) * 3600.0,
         };
     }
 

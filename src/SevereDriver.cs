@@ -100,12 +100,12 @@ namespace AshWeather
             Strain(h, m, mood, sheltered, dtH);
             // injuries off: let the exposure counters go
             if (!(Tunables.Injuries && EffectsDriver.On)) { m.FreezeHours = m.HeatHours = m.AcidHours = 0; return; }
-            var h2 = Harm.Step(m, mood, inAcid, dtH);
-            if (!h2.Any) return;
+            var harm = Harm.Step(m, mood, inAcid, dtH);
+            if (!harm.Any) return;
             // Frostbite and burn share one start point.
             int turn = Turn(h);
-            if (h2.Frostbite) Report(h, "frostbite", Hurt(h, Harm.FrostbiteParts, turn, Harm.Scaled(2), "frostbite"));
-            if (h2.AcidBurn)  Report(h, "burn",       Hurt(h, AllParts(h), turn, Harm.Scaled(1), "burn"));
+            if (harm.Frostbite) Report(h, "frostbite", Hurt(h, Harm.FrostbiteParts, turn, Harm.Scaled(2), "frostbite"));
+            if (harm.AcidBurn)  Report(h, "burn",       Hurt(h, AllParts(h), turn, Harm.Scaled(1), "burn"));
         }
 
         // Ours: body-heat pain, with no source and one of our body-heat labels
@@ -127,12 +127,12 @@ namespace AshWeather
                 return;
             }
             // The old values are kept so Worse can compare stages.
-            double hyp0 = m.Hypothermia, ht0 = m.Heatstroke;
+            double hyp0 = m.Hypothermia, heat0 = m.Heatstroke;
             BodyHeat.Step(m, s, dtH);
             // If hypothermia kills, heatstroke is not checked. A death also skips the sync, so a
             // dead pawn's injuries are left as they are.
             if (Worse(h, BodyHeatKind.Hypothermia, hyp0, m.Hypothermia) ||
-                Worse(h, BodyHeatKind.Heatstroke, ht0, m.Heatstroke)) return;
+                Worse(h, BodyHeatKind.Heatstroke, heat0, m.Heatstroke)) return;
             SyncBodyHeat(h, ht, "hypothermia", m.Hypothermia);
             SyncBodyHeat(h, ht, "heatstroke", m.Heatstroke);
         }
@@ -184,10 +184,10 @@ namespace AshWeather
             // order.
             foreach (var kv in ht.Props.Body.AllParts.OrderBy(kv => kv.Key == "Torso" ? 0 : 1))
             {
-                double max = ht.Injuries.TryGetValue(kv.Key, out var l) ? l.Sum(i => i.Amount) : 0;
+                double damage = ht.Injuries.TryGetValue(kv.Key, out var l) ? l.Sum(i => i.Amount) : 0;
                 // The third value is all damage on the part except this status's own. Our current
                 // amount is then not counted against the room it is being resized into.
-                parts.Add((kv.Key, ht.GetScaledMaxHealthFor(kv.Key), max - BodyHeatOn(ht, kv.Key, label).Sum(i => i.Amount)));
+                parts.Add((kv.Key, ht.GetScaledMaxHealthFor(kv.Key), damage - BodyHeatOn(ht, kv.Key, label).Sum(i => i.Amount)));
             }
             foreach (var a in BodyHeat.Spread(pain, parts))
             {
@@ -253,9 +253,9 @@ namespace AshWeather
                     mind.TryGetValue("AddStrain", out var f) &&
                     f is Func<object, double, string, double> addStrain)
                 {
-                    double now = addStrain(h, add, "Weather: caught out in the " + SevereEvents.Of(Active).Label);
+                    double breakMeter = addStrain(h, add, "Weather: caught out in the " + SevereEvents.Of(Active).Label);
                     m.StormStrain += add;
-                    WeatherMod.Log($"strain: {Who(h)} +{add:0.000} (this storm {m.StormStrain:0.00}), break meter {now:0.00}");
+                    WeatherMod.Log($"strain: {Who(h)} +{add:0.000} (this storm {m.StormStrain:0.00}), break meter {breakMeter:0.00}");
                 }
             }
             catch (Exception e) { WeatherMod.LogOnce("strain", "could not hand strain to Mental States: " + e.Message); }
@@ -383,8 +383,8 @@ namespace AshWeather
         {
             if (map == null || !EffectsDriver.On) return;
             Vector3 spot;
-            var here = target;
-            if (here != null) spot = here.PositionWorld;
+            var struck = target;
+            if (struck != null) spot = struck.PositionWorld;
             else if (at != null) spot = at.Value;
             else
             {
@@ -393,22 +393,22 @@ namespace AshWeather
                 // wall.
                 var big = all.Where(e => e is Wall || (e.Dec?.Bounds.Y ?? 1) >= 2).ToList();
                 // Mostly at height, detail now and then, and never indoors or shut away
-                here = w < 0.6 ? FirstInTheOpen(map, big, u) : null;
-                here = here ?? FirstInTheOpen(map, all, u);
-                if (here == null) { WeatherMod.Log("lightning: nowhere in the open to strike"); return; }
-                spot = here.PositionWorld;
+                struck = w < 0.6 ? FirstInTheOpen(map, big, u) : null;
+                struck = struck ?? FirstInTheOpen(map, all, u);
+                if (struck == null) { WeatherMod.Log("lightning: nowhere in the open to strike"); return; }
+                spot = struck.PositionWorld;
             }
             string what = "open ground";
             // Plants are named in the log but not damaged.
-            if (here != null && !(here is Plant) && here.Health is SimpleHealthTracker sht && !sht.IsDead)
+            if (struck != null && !(struck is Plant) && struck.Health is SimpleHealthTracker sht && !sht.IsDead)
             {
                 // The cap leaves at least 1 health. With v 0.4 the damage is 25; at health 10 it
                 // is 9. At health 1 or less nothing is dealt and the log shows 0.
                 int dmg = (int)Math.Min(15 + 25 * v, sht.CurrentHealth - 1);   // leave a stump
                 if (dmg > 0) sht.Damage(new DamageData { Amount = dmg, Type = null });
-                what = $"{here.Dec?.DecName} (-{Math.Max(0, dmg)}, {sht.CurrentHealth}/{sht.MaxHealth})";
+                what = $"{struck.Dec?.DecName} (-{Math.Max(0, dmg)}, {sht.CurrentHealth}/{sht.MaxHealth})";
             }
-            else if (here is Plant pl) what = pl.PlantDec?.DecName ?? "a plant";
+            else if (struck is Plant pl) what = pl.PlantDec?.DecName ?? "a plant";
             string hit = "";
             int nearby = 0;
             if (Tunables.LightningPeople && Tunables.Injuries)
@@ -489,12 +489,12 @@ namespace AshWeather
         {
             if (pool.Count == 0) return null;
             // The clamp keeps u = 1 on the last item. With u 0.5 and 10 items the start is 5.
-            int a = Math.Min(pool.Count - 1, (int)(u * pool.Count));
+            int start = Math.Min(pool.Count - 1, (int)(u * pool.Count));
             // There are at most 32 tries, so in a large pool null can come back even when
             // something is in the open.
             for (int step = 0; step < 32; step++)
             {
-                var e = pool[(int)((a + step * 7919L) % pool.Count)];
+                var e = pool[(int)((start + step * 7919L) % pool.Count)];
                 // An entity whose tile cannot be found is never chosen.
                 if (Shelter.TryTileOf(map, e.PositionWorld, out var t) && !Shelter.Sheltered(map, t)) return e;
             }

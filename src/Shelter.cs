@@ -24,9 +24,9 @@ internal static class Shelter
         var floorOpacity = cache?.GetFloorOpacityLayer() ?? default;
         // Checks every level above the tile up to the map height; a tile at Y 3 on a map 10 high
         // checks levels 4 to 9.
-        for (var z = tile.Y + 1; z < height; z++)
+        for (var y = tile.Y + 1; y < height; y++)
         {
-            var up = new Vector3I(tile.X, z, tile.Z);
+            var up = new Vector3I(tile.X, y, tile.Z);
             if (cache != null
                 ? floorOpacity.GetAsFloat(up) != 0f
                 : map.GetTileAt(up) is { IsEmpty: false })

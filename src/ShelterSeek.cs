@@ -88,9 +88,9 @@ internal static class ShelterSeek
         var fresh = new List<Vector3I>();
         try
         {
-            for (var z = 0; z < map.Data.Bounds.Y && fresh.Count < MaxTiles; z++)
+            for (var y = 0; y < map.Data.Bounds.Y && fresh.Count < MaxTiles; y++)
             {
-                foreach (Room room in map.RoomManager.Rooms(z))
+                foreach (Room room in map.RoomManager.Rooms(y))
                 {
                     if (room == null || room.IsOutdoors || !Rooms.IsComplete(room))
                         continue;
@@ -194,10 +194,10 @@ internal static class ShelterIdlePatch
             return;
         try
         {
-            var seek = ShelterSeek.SpotFor(h);
+            var spot = ShelterSeek.SpotFor(h);
             // A null spot keeps the original idle task.
-            if (seek != null)
-                task = new TaskIdle(h, seek.Value);
+            if (spot != null)
+                task = new TaskIdle(h, spot.Value);
         }
         catch (System.Exception e)
         {

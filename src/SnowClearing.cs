@@ -264,17 +264,17 @@ internal static class SnowClearing
         job.Stand = stand;
         job.Moves = 0;
         job.SpotFrom = -1;
-        var me = stand.ToWorldSpace();
-        job.FaceAt = p.Tiles.Select(t => t.ToWorldSpace()).OrderBy(t => t.DistanceSquaredTo(me)).First();
+        var standWorld = stand.ToWorldSpace();
+        job.FaceAt = p.Tiles.Select(t => t.ToWorldSpace()).OrderBy(t => t.DistanceSquaredTo(standWorld)).First();
         // The sweeping spot is the stand, moved StandIn towards that tile on the
         // horizontal plane; when the tile is straight above or below, the stand itself.
-        var direction = job.FaceAt - me;
+        var direction = job.FaceAt - standWorld;
         direction.Y = 0;
         // Skips normalizing a near-zero horizontal vector when the facing tile is directly above
         // or below the stand.
         if (direction.LengthSquared() > 1e-6f)
-            job.StandAt = me + direction.Normalized() * StandIn;
-        else job.StandAt = me;
+            job.StandAt = standWorld + direction.Normalized() * StandIn;
+        else job.StandAt = standWorld;
     }
 
     /// <summary>
@@ -674,7 +674,7 @@ internal static class SnowClearing
         /// <summary>
         /// When this field is not found, nothing is drawn.
         /// </summary>
-        private static readonly FieldInfo Node = typeof(MeshRenderer).GetField("RenderNode", BindingFlags.Instance | BindingFlags.NonPublic);
+        private static readonly FieldInfo RenderNodeField = typeof(MeshRenderer).GetField("RenderNode", BindingFlags.Instance | BindingFlags.NonPublic);
 
         private sealed class Seen
         {
@@ -773,7 +773,7 @@ internal static class SnowClearing
                 var dep = new List<Color>();
                 var tri = new List<int>();
                 var idx = new int[g, g];
-                float cells = box.Size.X / Grid, cellz = box.Size.Z / Grid;
+                float cellX = box.Size.X / Grid, cellZ = box.Size.Z / Grid;
                 for (int i = 0; i < g; i++)
                     for (int j = 0; j < g; j++)
                     {
@@ -782,11 +782,11 @@ internal static class SnowClearing
                         // Off the covered area a neighbour reads as this point's own height.
                         float Top(int a, int b) =>
                             a < 0 || b < 0 || a >= g || b >= g || !has[a, b] ? h[i, j] : h[a, b] + (depth[a, b] * 0.1f);
-                        var flat = new Vector3((Top(i - 1, j) - Top(i + 1, j)) / (2f * cells), 1f,
-                            (Top(i, j - 1) - Top(i, j + 1)) / (2f * cellz)).Normalized();
+                        var normal = new Vector3((Top(i - 1, j) - Top(i + 1, j)) / (2f * cellX), 1f,
+                            (Top(i, j - 1) - Top(i, j + 1)) / (2f * cellZ)).Normalized();
                         idx[i, j] = pts.Count;
-                        pts.Add(new Vector3(box.Position.X + (cells * i), h[i, j], box.Position.Z + (cellz * j)));
-                        nrm.Add(flat);
+                        pts.Add(new Vector3(box.Position.X + (cellX * i), h[i, j], box.Position.Z + (cellZ * j)));
+                        nrm.Add(normal);
                         dep.Add(new Color(depth[i, j], 0, 0, 1));
                     }
                 for (int i = 0; i < Grid; i++)
@@ -892,11 +892,11 @@ internal static class SnowClearing
 
         private static void Draw(SolarPowerGenerator panel, double snow)
         {
-            if (_failed || Node == null || !Presentation.GroundReady) return;
+            if (_failed || RenderNodeField == null || !Presentation.GroundReady) return;
             try
             {
                 if (panel?.Renderer is not MeshRenderer renderer
-                    || Node.GetValue(renderer) is not MeshInstance3D mesh
+                    || RenderNodeField.GetValue(renderer) is not MeshInstance3D mesh
                     || !GodotObject.IsInstanceValid(mesh)) return;
                 bool on = Tunables.Visuals && EffectsDriver.On && snow > 0.01;
                 Mound(mesh, on, snow);

@@ -59,7 +59,7 @@ public static class Temperature
     public static readonly (double warmth, double cooling) Unknown = (2.0, 0);
 
     // Heat sources by defName: {heat, the room °C it drives toward, when it is on}.
-    public static readonly Dictionary<string, (double warmth, double decay, HeatWhen when)> HeatSources =
+    public static readonly Dictionary<string, (double gain, double cap, HeatWhen when)> HeatSources =
         new Dictionary<string, (double, double, HeatWhen)>
         {
             //                       heat    cap °C when

@@ -65,8 +65,8 @@ namespace AshWeather
         {
             // Reading the target first creates the box and adopts any staged setting, so the step
             // is taken from that value.
-            var ignored = Target(e);
-            lock (Gate) { if (_set.TryGetValue(e, out var b)) b.C = Clamp(ignored + by); }
+            var current = Target(e);
+            lock (Gate) { if (_set.TryGetValue(e, out var b)) b.C = Clamp(current + by); }
             WeatherMod.Log($"thermostat: {e.Dec?.DecName} at {Key(e)} set to {Target(e):0} °C");
         }
 

@@ -122,9 +122,9 @@ internal static class Warmth
         var severity = Severity.TryGetValue(h, out var v) ? v : 0.0;
         // This means more than 12 °C out of comfort where they stand. With Min 16, felt 3 counts
         // (3 < 4) but felt 5 does not.
-        var better = Felt.TryGetValue(h, out var f)
+        var worseHere = Felt.TryGetValue(h, out var f)
             && (kind == BodyHeatKind.Hypothermia ? f.Here < f.Min - 12.0 : f.Here > f.Max + 12.0);
-        var goes = Behaviour.Goes(suits, severity, better);
+        var goes = Behaviour.Goes(suits, severity, worseHere);
         // Working holds those last told to carry on, so that line is logged once per stretch.
         // Going clears it, so it can be logged again later.
         if (goes)
@@ -165,31 +165,31 @@ internal static class Warmth
 
         Vector3I? chosen = null;
         var hereRoom = Shelter.RoomOf(map, here);
-        List<(Room Room, double Felt, Vector3I[] Tiles)> rooms = Rooms.All().ToList();
+        List<(Room Room, double Temp, Vector3I[] Tiles)> rooms = Rooms.All().ToList();
         var mine = rooms.FirstOrDefault(r => ReferenceEquals(r.Room, hereRoom));
-        if (mine.Room != null && Suits(mine.Felt))
+        if (mine.Room != null && Suits(mine.Temp))
             chosen = Near(mine.Tiles, here, 6).Cast<Vector3I?>().FirstOrDefault();
         if (chosen != null) suits = true;
         if (chosen == null)
         {
             // The two nearest suiting rooms give two inner tiles each, so up to four candidates,
             // the same as Probes.
-            var best = rooms.Where(r => Suits(r.Felt)).OrderBy(r => Dist(r.Tiles, here))
+            var best = rooms.Where(r => Suits(r.Temp)).OrderBy(r => Dist(r.Tiles, here))
                             .Take(2).SelectMany(r => Inner(r.Tiles));
             chosen = Reachable(h, best);
             if (chosen != null) suits = true;
             if (chosen == null)
             {
                 // Rooms clearly better than both where they stand and the room they are in.
-                var from = mine.Room != null ? mine.Felt : f.Here;
+                var from = mine.Room != null ? mine.Temp : f.Here;
                 // A room must beat the better of felt and room temperature by 3 °C. For example,
                 // cold, felt 5 and room 8 means the room needs above 11.
-                var warmer = rooms.Where(r => cold ? r.Felt > Math.Max(f.Here, from) + 3.0 : r.Felt < Math.Min(f.Here, from) - 3.0)
-                                  .OrderBy(r => cold ? -r.Felt : r.Felt)
+                var warmer = rooms.Where(r => cold ? r.Temp > Math.Max(f.Here, from) + 3.0 : r.Temp < Math.Min(f.Here, from) - 3.0)
+                                  .OrderBy(r => cold ? -r.Temp : r.Temp)
                                   .Take(2).SelectMany(r => Inner(r.Tiles));
                 chosen = Reachable(h, warmer);
                 // No room is much better than their own, so they stay in it.
-                if (chosen == null && mine.Room != null && !rooms.Any(r => cold ? r.Felt > mine.Felt + 3.0 : r.Felt < mine.Felt - 3.0))
+                if (chosen == null && mine.Room != null && !rooms.Any(r => cold ? r.Temp > mine.Temp + 3.0 : r.Temp < mine.Temp - 3.0))
                     chosen = Near(mine.Tiles, here, 6).Cast<Vector3I?>().FirstOrDefault();
                 // Only the cold are sent to a fire outdoors.
                 if (chosen == null && cold)
@@ -200,7 +200,7 @@ internal static class Warmth
         // Stuck.Add is true only on the first step without a spot, so the line is logged once.
         // When a spot is found, Remove runs for its effect and "&& false" keeps it quiet.
         if (chosen == null ? Stuck.Add(h) : Stuck.Remove(h) && false)
-            WeatherMod.Log($"warmth: {SevereDriver.Who(h)} finds nowhere {(cold ? "warmer" : "cooler")} to reach ({rooms.Count(r => Suits(r.Felt))} room(s) would suit)");
+            WeatherMod.Log($"warmth: {SevereDriver.Who(h)} finds nowhere {(cold ? "warmer" : "cooler")} to reach ({rooms.Count(r => Suits(r.Temp))} room(s) would suit)");
         return chosen;
     }
 

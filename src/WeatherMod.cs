@@ -461,7 +461,7 @@ public static class WeatherMod
         var sev = SevereEvents.Of(sim.Active);
         // Acid only soaks colonists once the event is past half strength, and only those who are
         // not sheltered (see the StepPawn call).
-        bool severeWet = sev != null && sev.Acid && sim.SevereStrength(sim.LastStep) > 0.5;
+        bool inAcid = sev != null && sev.Acid && sim.SevereStrength(sim.LastStep) > 0.5;
         // Cleared before the loop, so the felt temperatures noted below cover only the colonists
         // in this pass.
         SevereDriver.ForgetFelt();
@@ -538,7 +538,7 @@ public static class WeatherMod
                 EffectsDriver.Pawn(pawn, meters, situation, sim);
                 SevereDriver.NoteFelt(pawn, felt);
                 SevereDriver.StepPawn(pawn, meters, Effects.Moods(meters, situation, sim.AirC),
-                    severeWet && !sheltered, dtHours, sheltered);
+                    inAcid && !sheltered, dtHours, sheltered);
                 LastSeen[key] =
                     $"felt {felt:0.0} °C (comfort {comfMin:0}..{comfMax:0}), " +
                     $"{(inside ? "indoors" : sheltered ? "under a roof" : "outside")}" +
@@ -917,17 +917,17 @@ public static class WeatherMod
             }
             case "force":
             {
-                if (parts.Length > 1 && Enum.TryParse(parts[1], true, out SevereKind purpose) && purpose != SevereKind.None)
+                if (parts.Length > 1 && Enum.TryParse(parts[1], true, out SevereKind kind) && kind != SevereKind.None)
                 {
-                    ForceSevere(purpose);
+                    ForceSevere(kind);
                 }
                 break;
             }
             case "warn":
             {
-                if (parts.Length > 1 && Enum.TryParse(parts[1], true, out SevereKind future) && future != SevereKind.None)
+                if (parts.Length > 1 && Enum.TryParse(parts[1], true, out SevereKind kind) && kind != SevereKind.None)
                 {
-                    WarnSevere(future, parts.Length > 2 && double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out double hours) ? hours : 12);
+                    WarnSevere(kind, parts.Length > 2 && double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out double hours) ? hours : 12);
                 }
                 break;
             }
@@ -1098,11 +1098,11 @@ public static class WeatherMod
             }
             case "fuelbraziers":
             {
-                // Dev: set every brazier's fuel to <n> game hours of wood (10 by default;
+                // Dev: set every brazier's fuel to <n> logs of wood (10 by default;
                 // 0 = empty them all) and print them.
-                double h = parts.Length > 1
-                    && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double dh) ? dh : 10;
-                ClimateDevices.DevSetAll(Ascent.Worlds.World.Active?.ActiveMap, h);
+                double logs = parts.Length > 1
+                    && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double n) ? n : 10;
+                ClimateDevices.DevSetAll(Ascent.Worlds.World.Active?.ActiveMap, logs);
                 foreach (var line in ClimateDevices.Describe())
                     Log("  " + line);
                 break;
@@ -1142,16 +1142,16 @@ public static class WeatherMod
                     break;
                 }
                 // "all" hits every living colonist; otherwise the first one.
-                foreach (var pwn in map.GetSpawnedEntities<Ascent.Entities.Human>()
+                foreach (var pawn in map.GetSpawnedEntities<Ascent.Entities.Human>()
                     .Where(x => x.Faction == Ascent.Worlds.FactionDecOf.Player && !(x.Health?.IsDead ?? true))
                     .Take(parts.Length > 3 && parts[3] == "all" ? int.MaxValue : 1))
                 {
-                    var m = State.MetersFor(PawnKey(pwn));
+                    var m = State.MetersFor(PawnKey(pawn));
                     if (parts[1].StartsWith("hypo"))
                         m.Hypothermia = Climate.Clamp01(v);
                     else
                         m.Heatstroke = Climate.Clamp01(v);
-                    Log($"dev: {PawnKey(pwn)} hypothermia {m.Hypothermia:0.00} heatstroke {m.Heatstroke:0.00}");
+                    Log($"dev: {PawnKey(pawn)} hypothermia {m.Hypothermia:0.00} heatstroke {m.Heatstroke:0.00}");
                 }
                 break;
             }
@@ -1222,9 +1222,9 @@ public static class WeatherMod
             var mood = pawn.Mood;
             var effects = mood?.ConditionalEffects?.Where(e => e.DecName.StartsWith("AshWeather_")).Select(e => e.Label).ToList()
                           ?? new List<string>();
-            float now = pawn.Stats.GetValue(StatDecOf.MoveSpeed);
+            float speed = pawn.Stats.GetValue(StatDecOf.MoveSpeed);
             float baseV = StatDecOf.MoveSpeed.GetBaseValueFor(pawn);
-            Log($"  {PawnKey(pawn)}: moods [{string.Join(", ", effects)}] · walk ×{EffectsDriver.WalkOf(pawn):0.00} (MoveSpeed {now:0.00} of {baseV:0.00}) · rest ×{EffectsDriver.RestOf(pawn):0.00} · mood {pawn.Mood?.CurrentMood:0.00}");
+            Log($"  {PawnKey(pawn)}: moods [{string.Join(", ", effects)}] · walk ×{EffectsDriver.WalkOf(pawn):0.00} (MoveSpeed {speed:0.00} of {baseV:0.00}) · rest ×{EffectsDriver.RestOf(pawn):0.00} · mood {pawn.Mood?.CurrentMood:0.00}");
         }
     }
     /// <summary>Dev trigger "sight": the current sight factor and which tiles 4 to 12 away from a colonist are hidden at range 10.</summary>
@@ -1308,7 +1308,7 @@ public static class WeatherMod
         }
         foreach (int y in levels)
         {
-            int cNL = 0, wNL = 0, bothNL = 0;
+            int coveredCount = 0, walledCount = 0, bothCount = 0;
             int minX = int.MaxValue, minZ = int.MaxValue, maxX = int.MinValue, maxZ = int.MinValue;
             for (int x = 0; x < map.Data.Bounds.X; x++)
             {
@@ -1319,7 +1319,7 @@ public static class WeatherMod
                     bool wall = Shelter.Walled(map, t);
                     if (cov)
                     {
-                        cNL++;
+                        coveredCount++;
                         minX = Math.Min(minX, x);
                         maxX = Math.Max(maxX, x);
                         minZ = Math.Min(minZ, z);
@@ -1327,17 +1327,17 @@ public static class WeatherMod
                     }
                     if (wall)
                     {
-                        wNL++;
+                        walledCount++;
                     }
                     if (cov && wall)
                     {
-                        bothNL++;
+                        bothCount++;
                     }
                 }
             }
             // The covered bounds are printed only when a covered tile exists. Otherwise they would
             // still hold the int extremes.
-            Log($"shelter scan, layer {y} of {map.Data.Bounds.X}x{map.Data.Bounds.Z}: covered {cNL}, walled {wNL}, both {bothNL}" + (cNL > 0 ? $", covered within x {minX}..{maxX} z {minZ}..{maxZ}" : ""));
+            Log($"shelter scan, layer {y} of {map.Data.Bounds.X}x{map.Data.Bounds.Z}: covered {coveredCount}, walled {walledCount}, both {bothCount}" + (coveredCount > 0 ? $", covered within x {minX}..{maxX} z {minZ}..{maxZ}" : ""));
         }
         foreach (var pawn in map.GetSpawnedEntities<Human>().Where(x => x.Faction == FactionDecOf.Player))
         {

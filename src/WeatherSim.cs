@@ -212,8 +212,8 @@ public ClimateYear Year => _year ??= new ClimateYear(ClimateYear.SeedFor(Rng.Sta
     // current state.
     void RollUpcoming()
     {
-    double hour = EndsAt + DevShiftSec;
-    int pick = Rng.Pick(NextWeightsAt(hour, To));
+    double shifted = EndsAt + DevShiftSec;
+    int pick = Rng.Pick(NextWeightsAt(shifted, To));
     // Once rolled, Upcoming is never -1 again.
     Upcoming = pick < 0 ? 0 : pick;
     OnPick?.Invoke((WeatherKind)Upcoming, EndsAt);
@@ -521,9 +521,8 @@ public ClimateYear Year => _year ??= new ClimateYear(ClimateYear.SeedFor(Rng.Sta
     public Dictionary<string, object> Report()
     {
         var c = Now();
-        // Holds the shifted instant in seconds, not an hour of the day.
-        double hour = LastStep + DevShiftSec;
-        var season = Calendar.SeasonOf(hour);
+        double shifted = LastStep + DevShiftSec;
+        var season = Calendar.SeasonOf(shifted);
         // "Next" is To, which after the fade is the current state. "Upcoming" names the held roll
         // before temperature conversion.
         return new Dictionary<string, object>
@@ -558,8 +557,8 @@ public ClimateYear Year => _year ??= new ClimateYear(ClimateYear.SeedFor(Rng.Sta
             ["SevereNext"] = SevereWarningHours >= 0 ? NextKind.ToString() : "",
             ["Season"] = (int)season,
             ["SeasonName"] = Calendar.NameOf(season),
-            ["Day"] = Calendar.Day(hour),
-            ["Year"] = Calendar.Year(hour),
+            ["Day"] = Calendar.Day(shifted),
+            ["Year"] = Calendar.Year(shifted),
             ["Biome"] = Biome.ToString(),
         };
     }

@@ -37,13 +37,13 @@ sealed class GamePatchAttribute : Attribute
 sealed class LoaderCopy
 {
     readonly object harmony;
-    readonly Type method;
+    readonly Type methodType;
     readonly MethodInfo patch;
 
-    LoaderCopy(object harmony, Type method, MethodInfo patch)
+    LoaderCopy(object harmony, Type methodType, MethodInfo patch)
     {
         this.harmony = harmony;
-        this.method = method;
+        this.methodType = methodType;
         this.patch = patch;
     }
 
@@ -51,10 +51,10 @@ sealed class LoaderCopy
     {
         try
         {
-            var ashharmony = AppDomain.CurrentDomain.GetAssemblies()
+            var ashHarmony = AppDomain.CurrentDomain.GetAssemblies()
                 .FirstOrDefault(a => a.GetName().Name == "AshHarmony");
-            var harmonyType = ashharmony?.GetType("HarmonyLib.Harmony", false);
-            var methodType = ashharmony?.GetType("HarmonyLib.HarmonyMethod", false);
+            var harmonyType = ashHarmony?.GetType("HarmonyLib.Harmony", false);
+            var methodType = ashHarmony?.GetType("HarmonyLib.HarmonyMethod", false);
             // Use only a separate copy: when the loader's Harmony type is this assembly's own,
             // there is no second copy to route patches to.
             if (harmonyType == null || methodType == null || harmonyType == typeof(HarmonyLib.Harmony))
@@ -79,7 +79,7 @@ sealed class LoaderCopy
         // Slots 1 to 4 come from methods[0..3], so methods needs at least four entries, and each
         // non-null one is wrapped in the loader's HarmonyMethod type.
         for (int i = 0; i < 4; i++)
-            args[i + 1] = methods[i] == null ? null : Activator.CreateInstance(method, methods[i]);
+            args[i + 1] = methods[i] == null ? null : Activator.CreateInstance(methodType, methods[i]);
         // Unwraps the reflection wrapper so callers see the patch's own exception.
         try { patch.Invoke(harmony, args); }
         catch (TargetInvocationException x) { throw x.InnerException ?? x; }
