@@ -90,7 +90,7 @@ internal static class ClimateDevices
     }
 
     internal static bool IsBrazier(Entity e)
-        => e != null && (e.Dec as Dec.Dec)?.DecName == BrazierName;
+        => e != null && e.Dec?.DecName == BrazierName;
 
     private static string Key(Entity e)
     {
@@ -175,8 +175,7 @@ internal static class ClimateDevices
         Dictionary<string, double> all = new Dictionary<string, double>();
         try
         {
-            World world = World.Active;
-            Map map = world?.ActiveMap;
+            Map map = World.Active?.ActiveMap;
             foreach (StaticEntity b in (map?.GetSpawnedEntities<StaticEntity>() ?? Enumerable.Empty<StaticEntity>()).Where(IsBrazier))
             {
                 // Only the active map is saved, with fuel rounded to three decimals.
@@ -600,8 +599,7 @@ internal static class ClimateDevices
             table = _fuel;
         }
         yield return $"braziers, {table.Count()} known:";
-        World world = World.Active;
-        Map map = world?.ActiveMap;
+        Map map = World.Active?.ActiveMap;
         foreach (StaticEntity b in (map?.GetSpawnedEntities<StaticEntity>() ?? Enumerable.Empty<StaticEntity>()).Where(IsBrazier))
         {
             yield return $"  at {Key(b)} temperature {b.TemperatureWorld:0.#} fuel {Logs(b):0.##}";

@@ -416,7 +416,7 @@ internal static class ClimateVisuals
                             EmissionOperator = BaseMaterial3D.EmissionOperatorEnum.Multiply,
                             EmissionEnergyMultiplier = 0,
                         };
-                        pieceNode.MaterialOverride = (Material)live.Glow;
+                        pieceNode.MaterialOverride = live.Glow;
                     }
                 }
                 Running.Add(live);

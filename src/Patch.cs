@@ -251,7 +251,7 @@ internal static class EffectsDriver
                 if (On && Tunables.Crops && dtH > 0)
                 {
                     if (p.Growth > 0) { p.Growth = (float)Effects.Frosted(p.Growth, dtH); setBack++; }
-                    if (t >= 1 && p is Entity e && e.TryGetComponent<FruitCarrierComp>(out var fc) && fc.FruitGrowth > 0)
+                    if (t >= 1 && p.TryGetComponent<FruitCarrierComp>(out var fc) && fc.FruitGrowth > 0)
                     {
                         fc.ResetGrowth();        // the fruit is lost outright
                         fruitLost++;

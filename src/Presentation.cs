@@ -794,8 +794,7 @@ float renrimex_vnoise(vec2 p) {
                     // Built on first need with fixed seeds, so the three claps are the same every
                     // run.
                     _thunder ??= new[] { MakeThunder(11), MakeThunder(23), MakeThunder(37) };
-                    int total = _thunder.Length;
-                    stream = _thunder[_next++ % total];
+                    stream = _thunder[_next++ % _thunder.Length];
                 }
                 var p = new AudioStreamPlayer
                 {
@@ -987,7 +986,7 @@ float renrimex_vnoise(vec2 p) {
                     // The position is set after AddChild, because a global position needs the node
                     // in the tree.
                     m.GlobalPosition = (a + b) / 2;
-                    var dir = b - a; dir = dir.Normalized();
+                    var dir = (b - a).Normalized();
                     // A nearly vertical segment would be parallel to Up, which LookAt cannot use,
                     // so Right is taken as the up vector then.
                     m.LookAt(b, Mathf.Abs(dir.Dot(Vector3.Up)) > 0.99f ? Vector3.Right : Vector3.Up);

@@ -203,9 +203,8 @@ internal static class Rooms
         // The neighbours' temperatures, taken for this reading's rooms before any
         // of them steps.
         var roomT = Live.ToDictionary(x => x.room, x => x.state.T);
-        foreach (var lr in Live)
+        foreach (var (r, s) in Live)
         {
-            var (r, s) = lr;
             try
             {
                 // The roofed state, read fresh each reading.
@@ -309,9 +308,9 @@ internal static class Rooms
             if (main == null) return; // renderer off or no main yet — retried next reading
             // Interior centroid → the tile nearest it (min squared distance).
             var mid = new Vector3(
-                (float)s.Tiles.Average(t => (double)t.X),
-                (float)s.Tiles.Average(t => (double)t.Y),
-                (float)s.Tiles.Average(t => (double)t.Z));
+                (float)s.Tiles.Average(t => t.X),
+                (float)s.Tiles.Average(t => t.Y),
+                (float)s.Tiles.Average(t => t.Z));
             // The centroid of an L-shaped room can fall outside it, hence the nearest real tile.
             // On ties the first tile in Tiles order wins.
             var tile = s.Tiles.OrderBy(t => new Vector3(t.X, t.Y, t.Z).DistanceSquaredTo(mid)).First();

@@ -1219,8 +1219,7 @@ public static class WeatherMod
         }
         foreach (var pawn in map.GetSpawnedEntities<Human>().Where(x => x.Faction == FactionDecOf.Player))
         {
-            var mood = pawn.Mood;
-            var effects = mood?.ConditionalEffects?.Where(e => e.DecName.StartsWith("AshWeather_")).Select(e => e.Label).ToList()
+            var effects = pawn.Mood?.ConditionalEffects?.Where(e => e.DecName.StartsWith("AshWeather_")).Select(e => e.Label).ToList()
                           ?? new List<string>();
             float speed = pawn.Stats.GetValue(StatDecOf.MoveSpeed);
             float baseV = StatDecOf.MoveSpeed.GetBaseValueFor(pawn);
@@ -1245,8 +1244,7 @@ public static class WeatherMod
                 hidden.Add(d);
             }
         }
-        string hour() => Calendar.HourOfDay(Ascent.Worlds.World.Active.Time.CurrentTime.TotalSeconds).ToString("0.0");
-        Log($"sight ×{EffectsDriver.Sight:0.00} (effects {(Tunables.Effects ? "on" : "off")}), hour {hour()}: at range 10 from {PawnKey(pawn)}, hidden at {(hidden.Count == 0 ? "none" : string.Join(",", hidden))}");
+        Log($"sight ×{EffectsDriver.Sight:0.00} (effects {(Tunables.Effects ? "on" : "off")}), hour {Hour()}: at range 10 from {PawnKey(pawn)}, hidden at {(hidden.Count == 0 ? "none" : string.Join(",", hidden))}");
     }
 
     /// <summary>Dev trigger "plants": crop counts, fruit, frost and the growth notes of a few plants.</summary>
@@ -1290,8 +1288,7 @@ public static class WeatherMod
 
     static void ShelterScan()
     {
-        var world = Ascent.Worlds.World.Active;
-        var map = world?.ActiveMap;
+        var map = Ascent.Worlds.World.Active?.ActiveMap;
         if (map?.Data == null)
         {
             return;

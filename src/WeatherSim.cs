@@ -74,7 +74,7 @@ public ClimateYear Year => _year ??= new ClimateYear(ClimateYear.SeedFor(Rng.Sta
     public static WeatherSim Create(string key, ulong seed, Biome biome,
         double topo) =>
         new WeatherSim { Key = key, Biome = biome, Topo = topo,
-                         Rng = new Rng(seed) {},
+                         Rng = new Rng(seed),
          SevereRng = new Rng(SevereSeed(seed)),
          ClimateSeed = ClimateYear.SeedFor(seed) };
 
