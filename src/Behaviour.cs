@@ -11,7 +11,7 @@ public static class Behaviour
     public const double SeekAtStrength = 0.5;
 
     /// <summary>
-    /// A count with no unit shown here; it is not used in this class.
+    /// How far, in tiles, a sheltering colonist strays from where they stand indoors.
     /// </summary>
     public const int IndoorWander = 6;
 

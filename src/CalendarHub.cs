@@ -15,7 +15,7 @@ static class CalendarHub
 	/// Indexed by (int)Season, so this order must match the enum.
 	/// </summary>
 	static readonly string[] IconNames = { "SeasonPlanting", "SeasonLongGreen", "SeasonHarvest", "SeasonLean" };
-	static readonly Texture2D[] Icons = new Texture2D[4];
+	static readonly Texture2D[] Icons = new Texture2D[Calendar.SeasonsPerYear];
 
 	/// <summary>Shown world time in seconds, with the dev shift applied while the sim runs.</summary>
 	static double Now()
@@ -31,7 +31,7 @@ static class CalendarHub
 	/// <summary>
 	/// Wraps the last season back to the first.
 	/// </summary>
-	static Season Next(Season s) => (Season)((((int)s) + 1) % 4);
+	static Season Next(Season s) => (Season)(((int)s + 1) % Calendar.SeasonsPerYear);
 	static string Days(int n) => n == 1 ? "1 day" : $"{n} days";
 
 	internal static string Tooltip()
@@ -42,12 +42,12 @@ static class CalendarHub
 		// Worked example: at season index 0, (3 - 0 - 1 + 4) % 4 = 2, so Lean is toNext + 60 days.
 		var lines = new List<string>
 		{
-			$"{Calendar.NameOf(season)}, day {(int)Calendar.DayOfSeason(now) + 1} of {30}",
+			$"{Calendar.NameOf(season)}, day {(int)Calendar.DayOfSeason(now) + 1} of {Calendar.DaysPerSeason}",
 			Calendar.NameOf(Next(season)) + " in " + Days(toNext),
 		};
 		// Lean is more than a season off: name it too.
 		if (season != Season.Lean && Next(season) != Season.Lean)
-			lines.Add(Calendar.NameOf(Season.Lean) + " in " + Days(toNext + 30 * ((3 - (int)season - 1 + 4) % 4)));
+			lines.Add(Calendar.NameOf(Season.Lean) + " in " + Days(toNext + Calendar.DaysPerSeason * (((int)Season.Lean - (int)season - 1 + Calendar.SeasonsPerYear) % Calendar.SeasonsPerYear)));
 		return string.Join("\n", lines);
 	}
 
@@ -140,7 +140,7 @@ static class CalendarHub
         dateLabel.MouseEntered += () =>
 		{
 			tip.Text = Tooltip();
-			Tutorials.Show("AshWeather_Calendar");
+			Tutorials.Show(Tutorials.Calendar);
 		};
 
 		if (weather != null)
@@ -154,7 +154,7 @@ static class CalendarHub
 
         // Fraction of a 30-day season. For example, day 15 gives 0.5.
         var bar = WidgetMaker.MakeProgressBar("Season Bar", rows, () =>
-			Calendar.DayOfSeason(Now()) / 30d, () =>
+			Calendar.DayOfSeason(Now()) / Calendar.DaysPerSeason, () =>
 		{
 			double now = Now();
 			return Calendar.NameOf(Next(Calendar.SeasonOf(now))) + " in " + Days(Calendar.DaysToNextSeason(now));

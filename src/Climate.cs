@@ -56,20 +56,19 @@ public static class Climate
         var within = Calendar.ModD(d, Calendar.DaysPerSeason);
         var s = Calendar.Mod((int)Math.Floor(d / Calendar.DaysPerSeason), Calendar.SeasonsPerYear);
         var here = Midday[(int)b][s];
-        const double blend = 5;
         // At the edge itself the value is the midpoint of the two seasons, reached from both
         // sides, so there is no jump. Example: day 0 of The long green in Forest gives (12 + 23) /
         // 2 = 17.5.
-        if (within < blend)
+        if (within < BlendDays)
         {
             var prev = Midday[(int)b][Calendar.Mod(s - 1, Calendar.SeasonsPerYear)];
-            var t = (within + blend) / (2 * blend);
+            var t = (within + BlendDays) / (2 * BlendDays);
             return prev + (here - prev) * t;
         }
-        if (within > Calendar.DaysPerSeason - blend)
+        if (within > Calendar.DaysPerSeason - BlendDays)
         {
             var next = Midday[(int)b][Calendar.Mod(s + 1, Calendar.SeasonsPerYear)];
-            var t = (within - (Calendar.DaysPerSeason - blend)) / (2 * blend);
+            var t = (within - (Calendar.DaysPerSeason - BlendDays)) / (2 * BlendDays);
             return here + (next - here) * t;
         }
         return here;
@@ -108,22 +107,22 @@ public static class Climate
         // floor.
         var lowest = Math.Min(here,
             Math.Min(
-                here + (SeasonMidday(b, (Season)Calendar.Mod((int)s - 1, 4)) - here) * pull,
-                here + (SeasonMidday(b, (Season)Calendar.Mod((int)s + 1, 4)) - here) * pull));
+                here + (SeasonMidday(b, (Season)Calendar.Mod((int)s - 1, Calendar.SeasonsPerYear)) - here) * pull,
+                here + (SeasonMidday(b, (Season)Calendar.Mod((int)s + 1, Calendar.SeasonsPerYear)) - here) * pull));
         return lowest - Swing(b) + topoOffset - 6 - 4;
     }
 
     // The night low of a day: the midday mean at five in the morning minus
     // the swing.
     public static double NightLow(Biome b, double topoOffset, int dayOfYear) =>
-        MiddayMean(b, Calendar.Mod(dayOfYear, 120) * 86400.0 + 18000) - Swing(b) + topoOffset;
+        MiddayMean(b, Calendar.Mod(dayOfYear, Calendar.DaysPerYear) * Calendar.SecPerDay + 18000) - Swing(b) + topoOffset;
 
     // The runs of days in a year whose night low is at or below a threshold,
     // merged across the year's end.
     public static List<(int Start, int End)> ColdRuns(
         Biome b, double topoOffset, double thresholdC)
     {
-        const int year = 120;
+        const int year = Calendar.DaysPerYear;
         var cold = new bool[year];
         // The first warm day; scanning starts just after it, so a cold run over the year's end is
         // never split in two.

@@ -65,11 +65,11 @@ internal static class ClimateVisuals
     private static readonly System.Collections.Generic.Dictionary<string, Piece> Pieces =
         new()
         {
-            ["AshWeather_Brazier"] =
+            [ClimateDevices.BrazierName] =
                 new Piece { Suffix = "_Flame", Pivot = new Vector3(-0.0015f, 0.6762f, 0.0005f) },
-            ["AshWeather_ElectricHeater"] =
+            [ClimateDevices.HeaterName] =
                 new Piece { Suffix = "_Coils", Pivot = new Vector3(0.0200f, 0.3715f, -0.0925f) },
-            ["AshWeather_ElectricCooler"] =
+            [ClimateDevices.CoolerName] =
                 new Piece { Suffix = "_Fan", Pivot = new Vector3(0.0698f, 0.9750f, 0.0117f) },
         };
 
@@ -212,7 +212,7 @@ internal static class ClimateVisuals
     private static bool On(StaticEntity e)
     {
         // the brazier holds fire through its own component, not power
-        if (e.Dec.DecName == "AshWeather_Brazier")
+        if (e.Dec.DecName == ClimateDevices.BrazierName)
             return ClimateDevices.Lit(e);
         return e.TryGetComponent<PoweredComp>(out var p) && p.HasPower;
     }
@@ -256,7 +256,7 @@ internal static class ClimateVisuals
             try { on = On(l.Owner); } catch { on = false; }
             // A raw change must persist before it is applied: 2 s to turn on, 20 s to turn off. A
             // 10-second power cut leaves a heater glowing. The brazier skips the hold.
-            if (!l.Was.HasValue || l.Owner.Dec.DecName == "AshWeather_Brazier")
+            if (!l.Was.HasValue || l.Owner.Dec.DecName == ClimateDevices.BrazierName)
             {
                 // first step, or the brazier: applied immediately
                 l.Since = now;

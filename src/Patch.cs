@@ -115,7 +115,7 @@ internal static class EffectsDriver
             _frostTold = true;
             Toast.Show(setBack == 1 ? "Frost is setting back a crop." : $"Frost is setting back {setBack} crops.");
             WeatherMod.Log($"frost: {setBack} crop(s) set back at {sim.AirC:0.0} °C");
-            Tutorials.Show("AshWeather_Frost");
+            Tutorials.Show(Tutorials.Frost);
         }
         if (!_fruitTold && fruitLost > 0)
         {
@@ -228,7 +228,7 @@ internal static class EffectsDriver
             growth[p] = (float)g;
 
             string detail = indoors ? $"indoors, {felt:0} °C" : $"{Calendar.NameOf(season).ToLowerInvariant()}, {felt:0} °C";
-            if (!indoors && season == Season.LongGreen && sim.DryHours >= 144) detail += ", drought";
+            if (!indoors && season == Season.LongGreen && sim.DryHours >= Effects.DroughtHours) detail += ", drought";
             if (!indoors && buried) detail += ", buried in ash";
             if (frostHardy && Effects.Freezing(true, indoors, felt)) detail += ", hardy: frost doesn't set it back";
             if (acid && !sheltered)

@@ -165,7 +165,7 @@ internal static class Rooms
         var heatIn = new Dictionary<Room, List<HeatSource>>();
         try
         {
-            RenriMex.NativeKit.Shared.TryRead("renrimex.farming", "heat-sources", 1, out Dictionary<string, object> sources);
+            RenriMex.NativeKit.Shared.TryRead(Temperature.HeatOwner, Temperature.HeatName, Temperature.HeatVersion, out Dictionary<string, object> sources);
             var worked = Worked(map);
             foreach (var e in map.GetSpawnedEntities<Entity>())
             {
@@ -340,8 +340,8 @@ internal static class Rooms
         // Bands: below -2 is cold, -2 to under 10 is brisk, above 26 is warm. Exactly 10 or 26
         // stays neutral.
         if (c < -2) return new Color(0.55f, 0.75f, 1f, 0.9f);   // cold
-        if (c < 10) return new Color(0.8f, 0.9f, 1f, 0.85f);    // brisk
-        if (c > 26) return new Color(1f, 0.75f, 0.45f, 0.9f);   // warm
+        if (c < Temperature.ComfortMinC) return new Color(0.8f, 0.9f, 1f, 0.85f);    // brisk
+        if (c > Temperature.ComfortMaxC) return new Color(1f, 0.75f, 0.45f, 0.9f);   // warm
         return new Color(1f, 1f, 1f, 0.85f);                    // neutral band (10–26°C)
     }
 

@@ -23,8 +23,8 @@ public static class SevereEvents
     // The range of gaps between events, in days, per frequency setting.
     public static readonly double[][] GapDays =
     {
-        new double[] { WarningHours, 20.0 },  // Sparse (frequency 0)
-        new double[] { 7.0, WarningHours },   // Normal
+        new double[] { 12.0, 20.0 },          // Sparse (frequency 0)
+        new double[] { 7.0, 12.0 },           // Normal
         new double[] { 4.0, 7.0 },            // Frequent
     };
 
@@ -278,15 +278,15 @@ public sealed class SevereScheduler : ISevereScheduler
         // 4.75.
         double effectiveMean = meanDays / storm;
         // Inverse CDF of a memoryless event: the gap until the next roll.
-        double gap = 2.0 - (effectiveMean - 2.0) * Math.Log(1 - ctx.Rng.NextDouble());
+        double gap = SevereEvents.MinGapDays - (effectiveMean - SevereEvents.MinGapDays) * Math.Log(1 - ctx.Rng.NextDouble());
         // While effectiveMean is at least 2, the draw is at least 2 days and averages
         // effectiveMean. The cap uses the unscaled mean, so storminess does not move it; Normal
         // caps at 3 × 9.5 = 28.5 days.
         gap = Math.Min(gap, SevereEvents.MaxGapTimes * meanDays);
 
-        double t = ctx.Now + gap * 86400.0;
+        double t = ctx.Now + gap * Calendar.SecPerDay;
         // An early draw is pushed to the start of day 6 (518400 s) instead of being redrawn.
-        t = Math.Max(t, SevereEvents.FirstDay * 86400.0);
+        t = Math.Max(t, SevereEvents.FirstDay * Calendar.SecPerDay);
 
         // The season is read at the event's start with the same shift used for storminess, not at
         // the current time.
@@ -318,7 +318,7 @@ public sealed class SevereScheduler : ISevereScheduler
         {
             Kind    = (SevereKind)pick,
             StartsAt = t,
-            EndsAt   = t + (d.MinHours + (d.MaxHours - d.MinHours) * lengthDraw) * 3600.0,
+            EndsAt   = t + (d.MinHours + (d.MaxHours - d.MinHours) * lengthDraw) * Calendar.SecPerHour,
         };
     }
 

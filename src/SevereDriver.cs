@@ -21,7 +21,7 @@ namespace AshWeather
         internal static WeatherSim Sim => _sim;
 
         // The body-heat statuses our effects put on the player
-        static readonly HashSet<string> BodyHeatLabels = new HashSet<string> { "hypothermia", "heatstroke" };
+        static readonly HashSet<string> BodyHeatLabels = new HashSet<string> { BodyHeat.HypothermiaLabel, BodyHeat.HeatstrokeLabel };
 
         // What people last felt outside, for the top bar
         static readonly Dictionary<Human, double> Felt = new Dictionary<Human, double>();
@@ -122,8 +122,8 @@ namespace AshWeather
                 // and the pain is removed.
                 if (m.Hypothermia <= 0 && m.Heatstroke <= 0) return;
                 m.Hypothermia = m.Heatstroke = 0;
-                SyncBodyHeat(h, ht, "hypothermia", 0);
-                SyncBodyHeat(h, ht, "heatstroke", 0);
+                SyncBodyHeat(h, ht, BodyHeat.HypothermiaLabel, 0);
+                SyncBodyHeat(h, ht, BodyHeat.HeatstrokeLabel, 0);
                 return;
             }
             // The old values are kept so Worse can compare stages.
@@ -133,8 +133,8 @@ namespace AshWeather
             // dead pawn's injuries are left as they are.
             if (Worse(h, BodyHeatKind.Hypothermia, hyp0, m.Hypothermia) ||
                 Worse(h, BodyHeatKind.Heatstroke, heat0, m.Heatstroke)) return;
-            SyncBodyHeat(h, ht, "hypothermia", m.Hypothermia);
-            SyncBodyHeat(h, ht, "heatstroke", m.Heatstroke);
+            SyncBodyHeat(h, ht, BodyHeat.HypothermiaLabel, m.Hypothermia);
+            SyncBodyHeat(h, ht, BodyHeat.HeatstrokeLabel, m.Heatstroke);
         }
 
         // Lethal severity kills; a stage change says so in the log, and, for the player's
@@ -157,9 +157,9 @@ namespace AshWeather
             if (wasStage == stage) return false;
             WeatherMod.Log($"{word}: {h.Name?.FullName} {BodyHeat.StageLabel(now) ?? "gone"} ({now:0.000})");
             if (mine && stage > wasStage && BodyHeat.StageLabel(now) == "minor")
-                Tutorials.Show("AshWeather_Exposure");
+                Tutorials.Show(Tutorials.Exposure);
             // The collapse toast takes precedence over the serious one when both would apply.
-            if (mine && stage > wasStage && now >= 0.62)
+            if (mine && stage > wasStage && now >= BodyHeat.DownedAt)
                 Toast.Show(cold ? Who(h) + " has collapsed from the cold." : Who(h) + " has collapsed from the heat.");
             else if (mine && stage > wasStage && BodyHeat.StageLabel(now) == "serious")
                 Toast.Show(cold ? Who(h) + " is dangerously cold." : Who(h) + " is dangerously hot.");
@@ -561,7 +561,7 @@ namespace AshWeather
             var (c, who) = ChipTemperature();
             var lines = new List<string>
             {
-                Calendar.NameOf(s.Season) + $", day {Calendar.Day(s.LastStep + s.DevShiftSec) % 30 + 1} of 30",
+                Calendar.NameOf(s.Season) + $", day {Calendar.Day(s.LastStep + s.DevShiftSec) % Calendar.DaysPerSeason + 1} of {Calendar.DaysPerSeason}",
                 "Air " + Temp(s.AirC) + (who != null ? " · " + who + " feels " + Temp(c) : ""),
                 "Now: " + WeatherStates.Of(s.Dominant).Label,
             };

@@ -53,8 +53,8 @@ internal static class ShelterSeek
         List<Vector3I> scatter =
             [
                 .. _inside.Where(t => t.Y == here.Y
-                    && System.Math.Abs(t.X - here.X) <= 6
-                    && System.Math.Abs(t.Z - here.Z) <= 6
+                    && System.Math.Abs(t.X - here.X) <= Behaviour.IndoorWander
+                    && System.Math.Abs(t.Z - here.Z) <= Behaviour.IndoorWander
                     && Shelter.RoomOf(map, t) == r),
             ];
         if (scatter.Count == 0)

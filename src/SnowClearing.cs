@@ -134,7 +134,7 @@ internal static class SnowClearing
             {
                 // Seconds at work are credited as swept hours at 100 to 1: 36 s of sweeping adds
                 // 3600 to Swept, which becomes 1.0 h here.
-                swept = job.Swept / 3600.0;
+                swept = job.Swept / Calendar.SecPerHour;
                 s = PanelSnow.Swept(s, swept);
                 job.Swept = 0;  // credited, not double counted next step
             }
@@ -215,7 +215,7 @@ internal static class SnowClearing
         {
             var p = _panels.Values.FirstOrDefault(x => x.Id == job.PanelId);
             // Keep the job only while conditions allow and at least 0.02 snow remains.
-            if (p != null && _worth && p.Snow > 0.02)
+            if (p != null && _worth && p.Snow > PanelSnow.DoneBelow)
             {
                 if (at == job.Stand || h.PathFinder is { } pf0
                     && pf0.IsPathReachable(job.Stand.ToWorldSpace(), Pathfinder.PathEndBehavior.Adjacent))
@@ -586,7 +586,7 @@ internal static class SnowClearing
                 // Below 0.01 the line is blank.
                 if (snow < 0.01) return "";
                 string line = $"Snow: {snow:P0}";
-                if (snow >= 0.4 && On) line += " (to be cleared)";
+                if (snow >= PanelSnow.WorthAt && On) line += " (to be cleared)";
                 return line;
             }, parent, TextServer.OverrunBehavior.NoTrimming);
         }

@@ -123,7 +123,7 @@ internal static class Warmth
         // This means more than 12 °C out of comfort where they stand. With Min 16, felt 3 counts
         // (3 < 4) but felt 5 does not.
         var worseHere = Felt.TryGetValue(h, out var f)
-            && (kind == BodyHeatKind.Hypothermia ? f.Here < f.Min - 12.0 : f.Here > f.Max + 12.0);
+            && (kind == BodyHeatKind.Hypothermia ? f.Here < f.Min - BodyHeat.DangerBeyondC : f.Here > f.Max + BodyHeat.DangerBeyondC);
         var goes = Behaviour.Goes(suits, severity, worseHere);
         // Working holds those last told to carry on, so that line is logged once per stretch.
         // Going clears it, so it can be logged again later.
@@ -136,7 +136,7 @@ internal static class Warmth
                 WeatherMod.Log($"warmth: {SevereDriver.Who(h)} heads from {here} to {spot.Value}{(suits ? "" : " (the best there is)")}");
         }
         else if (log && Working.Add(h))
-            WeatherMod.Log($"warmth: {SevereDriver.Who(h)} finds nowhere {(kind == BodyHeatKind.Hypothermia ? "warm" : "cool")} enough to recover; " + (severity >= 0.35 ? $"not getting worse where they are, carries on ({severity:0.00})" : $"keeps working until it is serious ({severity:0.00})"));
+            WeatherMod.Log($"warmth: {SevereDriver.Who(h)} finds nowhere {(kind == BodyHeatKind.Hypothermia ? "warm" : "cool")} enough to recover; " + (severity >= Behaviour.AnywhereAt ? $"not getting worse where they are, carries on ({severity:0.00})" : $"keeps working until it is serious ({severity:0.00})"));
         return goes;
     }
 

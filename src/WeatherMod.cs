@@ -156,8 +156,8 @@ public static class WeatherMod
             DeclareSettings(host);
 
             host.RegisterSaveData(ModId, CapabilityVersion, Save, Load);
-            host.RegisterSaveData("brazier-fuel", 1, ClimateDevices.Save, ClimateDevices.Load);
-            host.RegisterSaveData("thermostat", 1, Thermostat.Save, Thermostat.Load);
+            host.RegisterSaveData(ClimateDevices.SaveKey, ClimateDevices.SaveVersion, ClimateDevices.Save, ClimateDevices.Load);
+            host.RegisterSaveData(Thermostat.SaveKey, Thermostat.SaveVersion, Thermostat.Save, Thermostat.Load);
             host.OnGameTick(Tick);
             host.Subscribe("SaveStarting", _ => LogReport("saving"));
             host.Subscribe("WorldClosed", _ => ReleaseWorld());
@@ -193,13 +193,13 @@ public static class WeatherMod
             {
                 var kind = def.Kind;
                 host.AddDevCommand("Weather", "Start now: " + def.Label, () => ForceSevere(kind));
-                host.AddDevCommand("Weather", "Warn of: " + def.Label + " (in 12 h)", () => WarnSevere(kind, 12));
+                host.AddDevCommand("Weather", "Warn of: " + def.Label + " (in 12 h)", () => WarnSevere(kind, SevereEvents.WarningHours));
             }
             host.AddDevCommand("Weather", "End the severe event", StopSevere);
             host.AddDevCommand("Weather", "Lightning strike near a colonist", () => DevStrike(true));
             host.AddDevCommand("Weather", "Report weather injuries", DevInjuries);
             // Each use moves the preview another 30 days ahead. It does not set it to 30.
-            host.AddDevCommand("Weather", "Preview the next season", () => ShiftSeason(30));
+            host.AddDevCommand("Weather", "Preview the next season", () => ShiftSeason(Calendar.DaysPerSeason));
             host.AddDevCommand("Weather", "End the season preview", () => ShiftSeason(0));
 
             // Set only after every registration above has succeeded, so Started stays false when
@@ -380,7 +380,7 @@ public static class WeatherMod
 
             // The sim steps at most once per 600 game seconds. A pending after-load report forces
             // one step at once so that the report shows the loaded state.
-            if (now - _current.LastStep < 600 && !_reportAfterLoad)
+            if (now - _current.LastStep < WeatherSim.StepSec && !_reportAfterLoad)
             {
                 return;
             }
@@ -392,7 +392,7 @@ public static class WeatherMod
             // h, the same as the threshold below. The amount passed on is capped at 2 h, and
             // _lastExposure jumps to now anyway, so after a 5 h gap only 2 h of exposure is
             // applied and the other 3 h are dropped.
-            double hours = (now - _lastExposure) / 3600.0;
+            double hours = (now - _lastExposure) / Calendar.SecPerHour;
             if (hours >= 1.0 / 6)
             {
                 StepEffects(map, _current, Math.Min(hours, 2));
@@ -504,7 +504,7 @@ public static class WeatherMod
                 if (room != null && Shelter.TryTileOf(map, at, out var spot)
                     && Shelter.RoomOf(map, spot) == room)
                 {
-                    h = 12;
+                    h = Temperature.FireHeatC;
                 }
                 // Fires do not add up: only the warmest one counts.
                 fire = Math.Max(fire, h);
@@ -621,7 +621,7 @@ public static class WeatherMod
                $"ground wet {s.Wetness:0.00} snow {s.SnowCover:0.00} ash {s.AshCover:0.00} · " +
                $"next {(s.Upcoming >= 0 ? ((WeatherKind)s.Upcoming).ToString() : "?")} · " +
                $"severe {(s.Active != SevereKind.None ? $"{s.Active} {s.SevereHoursLeft:0.0} h left (strength {s.SevereStrength(s.LastStep):0.00}, air {s.BaseAirC:0.0} -> {s.AirC:0.0})" : "none")}, " +
-               $"next {(s.Planned ? $"{s.NextKind} on day {s.NextAt / 86400.0:0.0}{(s.Warned ? " (warned)" : "")}" : "unplanned")} · " +
+               $"next {(s.Planned ? $"{s.NextKind} on day {s.NextAt / Calendar.SecPerDay:0.0}{(s.Warned ? " (warned)" : "")}" : "unplanned")} · " +
                $"rng {s.Rng.State}/{s.SevereRng?.State}";
     }
 
@@ -754,11 +754,11 @@ public static class WeatherMod
         }
         // Zero resets the preview. Any other value adds to the current shift: 30 days is 2,592,000
         // seconds more each time.
-        _current.DevShiftSec = days == 0 ? 0 : _current.DevShiftSec + days * 86400.0;
+        _current.DevShiftSec = days == 0 ? 0 : _current.DevShiftSec + days * Calendar.SecPerDay;
         // The shift only shows once the sim refreshes. Without this call it would appear at the
         // next step.
         _current.Refresh();
-        Log($"dev: season preview {_current.DevShiftSec / 86400.0:0} days ahead -> {Describe(_current)}");
+        Log($"dev: season preview {_current.DevShiftSec / Calendar.SecPerDay:0} days ahead -> {Describe(_current)}");
     }
 
     #region Dev trigger
@@ -816,7 +816,7 @@ public static class WeatherMod
             }
             case "season+":
             {
-                ShiftSeason(30);
+                ShiftSeason(Calendar.DaysPerSeason);
                 break;
             }
             case "season0":
@@ -927,7 +927,7 @@ public static class WeatherMod
             {
                 if (parts.Length > 1 && Enum.TryParse(parts[1], true, out SevereKind kind) && kind != SevereKind.None)
                 {
-                    WarnSevere(kind, parts.Length > 2 && double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out double hours) ? hours : 12);
+                    WarnSevere(kind, parts.Length > 2 && double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out double hours) ? hours : SevereEvents.WarningHours);
                 }
                 break;
             }
@@ -1101,7 +1101,7 @@ public static class WeatherMod
                 // Dev: set every brazier's fuel to <n> logs of wood (10 by default;
                 // 0 = empty them all) and print them.
                 double logs = parts.Length > 1
-                    && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double n) ? n : 10;
+                    && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double n) ? n : ClimateDevices.Capacity;
                 ClimateDevices.DevSetAll(Ascent.Worlds.World.Active?.ActiveMap, logs);
                 foreach (var line in ClimateDevices.Describe())
                     Log("  " + line);

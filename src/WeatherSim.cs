@@ -69,7 +69,7 @@ public ClimateYear Year => _year ??= new ClimateYear(ClimateYear.SeedFor(Rng.Sta
     /// Each step the drift loses SpellPull of itself and gains scaled noise. This noise size keeps
     /// its long-run spread near the same 2.8 scale that Begin seeds it with.
     /// </summary>
-    static readonly double SpellNoise = 2.8 * Math.Sqrt(2 * SpellPull);
+    static readonly double SpellNoise = Climate.SpellSd * Math.Sqrt(2 * SpellPull);
 
     public static WeatherSim Create(string key, ulong seed, Biome biome,
         double topo) =>
@@ -144,8 +144,8 @@ public ClimateYear Year => _year ??= new ClimateYear(ClimateYear.SeedFor(Rng.Sta
         Begun = true;
         LastStep = now;
         // Clamped to -6 below and to the climate's ceiling above. A ceiling under -6 yields -6.
-        Drift = Math.Max(-6.0,
-            Math.Min(Year.SpellCeiling(now + DevShiftSec), Rng.Gauss() * 2.8));
+        Drift = Math.Max(-Climate.DriftLimit,
+            Math.Min(Year.SpellCeiling(now + DevShiftSec), Rng.Gauss() * Climate.SpellSd));
         int pick = Rng.Pick(WeatherStates.StartWeights(
           Biome, Year.SeasonAt(now + DevShiftSec),
           Year.At(now + DevShiftSec).Wet));
@@ -167,7 +167,7 @@ public ClimateYear Year => _year ??= new ClimateYear(ClimateYear.SeedFor(Rng.Sta
     void StepOnce(double t)
     {
         Drift += Rng.Gauss() * SpellNoise - Drift * SpellPull;
-        Drift = Math.Max(-6.0, Math.Min(Year.SpellCeiling(t + DevShiftSec), Drift));
+        Drift = Math.Max(-Climate.DriftLimit, Math.Min(Year.SpellCeiling(t + DevShiftSec), Drift));
         // 600/3600 adds one sixth per step.
         Blend = Math.Min(1.0, Blend + (StepSec / BlendSec));
         // Events step before the air, so a start or end this step shows in AirC, and the state
@@ -354,9 +354,9 @@ public ClimateYear Year => _year ??= new ClimateYear(ClimateYear.SeedFor(Rng.Sta
             Planned = true; Warned = false;
         }
 
-        // 43200 s is 12 h. If the plan lands within that, the warning goes out on the same step.
+        // If the plan lands within the warning time, the warning goes out on the same step.
         if (NextKind != SevereKind.None && !Warned &&
-            t >= NextAt - 43200)   // 12 hours of warning
+            t >= NextAt - SevereEvents.WarningHours * Calendar.SecPerHour)
         {
             Warned = true;
             Tell(NewsKind.Warning, NextKind, t, Math.Max(0.0, (NextAt - t) / BlendSec));
@@ -390,7 +390,7 @@ public ClimateYear Year => _year ??= new ClimateYear(ClimateYear.SeedFor(Rng.Sta
         NextStrike = 0;
     }
 
-    double StrikeGap() => SevereRng.Range(20, 60) * 60;
+    double StrikeGap() => SevereRng.Range(SevereEvents.StrikeMinMinutes, SevereEvents.StrikeMaxMinutes) * 60;
 
     void Tell(NewsKind what, SevereKind k, double at, double hours,
         double u = 0, double v = 0, double w = 0)
