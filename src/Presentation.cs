@@ -185,11 +185,11 @@ namespace AshWeather
         /// <summary>
         /// The window's end is kept in engine milliseconds, the same clock FpsFrame is given.
         /// </summary>
-        public static void StartFps(string label, double seconds) { _fpsLabel = label; _fpsUntil = Godot.Time.GetTicksMsec() + seconds * 1000; _fpsSum = 0; _fpsN = 0; }
+        public static void StartFps(string label, double seconds) { _fpsLabel = label; _fpsUntil = Time.GetTicksMsec() + seconds * 1000; _fpsSum = 0; _fpsN = 0; }
         static void FpsFrame(ulong ms)
         {
             if (_fpsLabel == null) return;
-            _fpsSum += Godot.Engine.GetFramesPerSecond(); _fpsN++;
+            _fpsSum += Engine.GetFramesPerSecond(); _fpsN++;
             // The average is logged once the window ends, and the probe then stops until StartFps
             // is called again.
             if (ms < _fpsUntil) return;
@@ -768,7 +768,7 @@ float renrimex_vnoise(vec2 p) {
             public static void Bolt(double dist, double delaySec, double vol)
             {
                 if (!Tunables.Sounds) return;
-                ulong now = Godot.Time.GetTicksMsec();
+                ulong now = Time.GetTicksMsec();
                 // Kinds: 2 is the crack (dist under 45 m), 1 the close clips (under 110 m), 0 the
                 // far clips.
                 if (dist < 45) Pending.Add((now, vol, 2));   // overhead crack with the flash
@@ -945,7 +945,7 @@ float renrimex_vnoise(vec2 p) {
             /// <summary>
             /// A fixed seed, so the bolt shapes repeat in the same order every run.
             /// </summary>
-            static readonly System.Random Jitter = new System.Random(7);
+            static readonly Random Jitter = new Random(7);
 
             // How long a drawn bolt stays up; HoldBolts sets it.
             internal static int HoldMs = 160;

@@ -44,7 +44,7 @@ internal static class ShelterSeek
     /// Returns a cell of the same room on the same level, at most six tiles away on X and Z, or the
     /// current tile when none qualifies.
     /// </summary>
-    private static System.Nullable<Godot.Vector3I> StayIn(Map map, Vector3I here)
+    private static Vector3I? StayIn(Map map, Vector3I here)
     {
         Room r = Shelter.RoomOf(map, here);
         if (r == null)
@@ -118,10 +118,10 @@ internal static class ShelterSeek
     }
 
     // The spot picked per person, with the step it was picked in.
-    private static readonly Dictionary<Human, (double Step, System.Nullable<Godot.Vector3I> Spot)> Chosen = new();
+    private static readonly Dictionary<Human, (double Step, Vector3I? Spot)> Chosen = new();
 
     // The tile an idle person walks to instead — or null to leave them be.
-    public static System.Nullable<Godot.Vector3I> SpotFor(Human h)
+    public static Vector3I? SpotFor(Human h)
     {
         WeatherSim sim = WeatherMod.Current;
         Map map = h?.Map;

@@ -6,7 +6,7 @@ namespace AshWeather
 {
     public class TaskWorker_ClearPanelSnow : TaskWorker
     {
-        public override bool TryGetTaskFor(Agent agent, out global::Ascent.AI.Task task)
+        public override bool TryGetTaskFor(Agent agent, out Task task)
         {
             try { return SnowClearing.TryGetTaskFor(agent, out task); }
             catch (Exception e)
