@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Ascent.AI;
-using Ascent.Engine;
 using Ascent.Entities;
 using Ascent.Maps;
 using Ascent.UI;
